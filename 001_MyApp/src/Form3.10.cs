@@ -6,7 +6,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Diagnostics;
 using System.Collections.Generic;
-using Zuby.ADGV;
 using System.Runtime.InteropServices;
 using System.Reflection;
 using System.Linq;

@@ -26,7 +26,7 @@ namespace MyApp
             this.components = new System.ComponentModel.Container();
             this.tabControl2 = new System.Windows.Forms.TabControl();
             this.tabPage3 = new System.Windows.Forms.TabPage();
-            this.advancedDataGridView6 = new Zuby.ADGV.AdvancedDataGridView();
+            this.advancedDataGridView6 = new Smart.CustomComponents.EnhancedDataGridView();
             ((System.ComponentModel.ISupportInitialize)(this.advancedDataGridView6)).BeginInit();
             this.panel1 = new System.Windows.Forms.Panel();
             this.button28 = new System.Windows.Forms.Button();
@@ -35,13 +35,13 @@ namespace MyApp
             this.tabPage4 = new System.Windows.Forms.TabPage();
             this.splitContainer2 = new System.Windows.Forms.SplitContainer();
             ((System.ComponentModel.ISupportInitialize)(this.splitContainer2)).BeginInit();
-            this.advancedDataGridView9 = new Zuby.ADGV.AdvancedDataGridView();
+            this.advancedDataGridView9 = new Smart.CustomComponents.EnhancedDataGridView();
             ((System.ComponentModel.ISupportInitialize)(this.advancedDataGridView9)).BeginInit();
             this.splitContainer3 = new System.Windows.Forms.SplitContainer();
             ((System.ComponentModel.ISupportInitialize)(this.splitContainer3)).BeginInit();
-            this.advancedDataGridView4 = new Zuby.ADGV.AdvancedDataGridView();
+            this.advancedDataGridView4 = new Smart.CustomComponents.EnhancedDataGridView();
             ((System.ComponentModel.ISupportInitialize)(this.advancedDataGridView4)).BeginInit();
-            this.advancedDataGridView5 = new Zuby.ADGV.AdvancedDataGridView();
+            this.advancedDataGridView5 = new Smart.CustomComponents.EnhancedDataGridView();
             ((System.ComponentModel.ISupportInitialize)(this.advancedDataGridView5)).BeginInit();
             this.toolStrip1 = new System.Windows.Forms.ToolStrip();
             this.toolStripButton1 = new System.Windows.Forms.ToolStripButton();

@@ -12,7 +12,6 @@ using System.Data.Common;
 using System.Data.SQLite;
 using System.IO;
 using System.Windows.Forms;
-using Zuby.ADGV;
 
 namespace MyApp
 {

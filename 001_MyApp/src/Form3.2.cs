@@ -11,6 +11,9 @@ namespace MyApp
 {
     public partial class Form3 : Form
     {
+        /// <summary>AutoCAD 删除了框 → 删掉当前项目里挂在这个框Handle上的报价行</summary>
+        private void CheckAndClearOwnerLinks(string handle) { DeleteRowsByFrameHandle(handle); }
+
         /// <summary>
         /// Looks for the frame at three levels in a fixed order: drawing-number table, then each
         /// box table, then each part table. The first hit wins, and the level it hits decides which
@@ -603,7 +606,7 @@ namespace MyApp
         }
 
         /// <summary>禁用指定列的编辑</summary>
-        private static void ApplyReadOnlyColumns(System.Windows.Forms.DataGridView dgv, string[] colNames)
+        private static void ApplyReadOnlyColumns(System.Windows.Forms.DataGridView dgv, params string[] colNames)
         {
             if (dgv == null || colNames == null) return;
             foreach (var colName in colNames)
@@ -633,6 +636,8 @@ namespace MyApp
             if (t.Contains("2位")) return 2;
             if (t.Contains("3位")) return 3;
             if (t.Contains("4位")) return 4;
+            if (t.Contains("5位")) return 5;
+            if (t.Contains("6位")) return 6;
             return 2;
         }
 

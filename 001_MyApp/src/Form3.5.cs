@@ -329,6 +329,42 @@ namespace MyApp
         }
 
         /// <summary>
+        /// 把 AI 名称写到当前项目元件表 tblName 中「规格」命中、「元件名称」为空的行上,返回改动行数。
+        /// </summary>
+        private int UpdateEmptyNameRows(string tblName, Hashtable aiResults)
+        {
+            string dbPath = GetQuoteDbPath(_currentProjectId);
+            if (string.IsNullOrWhiteSpace(tblName) || aiResults == null || !File.Exists(dbPath)) return 0;
+            // 表格里未保存的编辑先入库,随后的刷新重读数据库时不会丢
+            SaveYuanjianTableIfDirty();
+            int updated = 0;
+            using (SQLiteConnection conn = new SQLiteConnection(GetConnString(dbPath)))
+            {
+                conn.Open();
+                foreach (DictionaryEntry de in aiResults)
+                {
+                    string name = (de.Value ?? "").ToString().Trim();
+                    if (name.Length == 0) continue;
+                    using (SQLiteCommand cmd = new SQLiteCommand("UPDATE \"" + tblName.Replace("\"", "\"\"") + "\" SET 元件名称=@name WHERE 规格=@spec AND (元件名称 IS NULL OR 元件名称='');", conn))
+                    {
+                        cmd.Parameters.AddWithValue("@name", name);
+                        cmd.Parameters.AddWithValue("@spec", de.Key.ToString());
+                        updated += cmd.ExecuteNonQuery();
+                    }
+                }
+            }
+            return updated;
+        }
+
+        /// <summary>AI 批次完成后只刷新显示元件名称的面板:当前箱号的元件表格(reloadLib=true 时先重读用户库)。</summary>
+        private void SpecNameLibRefreshPanelOnly(bool reloadLib)
+        {
+            if (reloadLib) EnsureUserLibCsvLoaded();
+            if (string.IsNullOrWhiteSpace(_currentXianghao)) return;
+            ReloadYuanjianByXianghao(_currentProjectId, _currentTuhao, _currentXianghao);
+        }
+
+        /// <summary>
         /// 把 AI 匹配成功的「规格 → 名称」新行以 "名称,规格,只,1,0,1,1,AI识别,0,元件" 格式追加到用户库CSV。
         /// 跳过已存在的相同规格,避免重复入库。
         /// </summary>

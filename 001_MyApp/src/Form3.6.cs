@@ -9,7 +9,6 @@ using AcAp = Autodesk.AutoCAD.ApplicationServices.Application;
 using Acg = Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Zuby.ADGV;
 
 namespace MyApp
 {
@@ -415,7 +414,7 @@ namespace MyApp
             SaveTableToDatabase(_yuanjianTable, _currentProjectId, $"\"{_yuanjianTable.TableName}\"", null, null, false);
         }
       
-        private void SaveAllQuoteTablesIfDirty(bool force = true)
+        private void SaveAllQuoteTablesIfDirty(bool force = true, bool preserveSelection = true)
         {
             if (string.IsNullOrWhiteSpace(_currentProjectId)) return;
 

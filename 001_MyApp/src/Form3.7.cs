@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SQLite;
 using System.IO;
 using System.Windows.Forms;
-using Zuby.ADGV;
 
 namespace MyApp
 {
@@ -592,7 +591,7 @@ WHERE 项目编号 = @id;";
         {
             if (_isRecalculating || _isReloading) return;
             if (e.RowIndex < 0) return;
-            AdvancedDataGridView yjGrid = this.advancedDataGridView5;
+            Smart.CustomComponents.EnhancedDataGridView yjGrid = this.advancedDataGridView5;
             if (yjGrid == null || e.RowIndex >= yjGrid.Rows.Count) return;
 
             DataGridViewRow row = yjGrid.Rows[e.RowIndex];
@@ -626,7 +625,7 @@ WHERE 项目编号 = @id;";
             if (_isRecalculating || _isReloading) return;
             if (e.RowIndex < 0) return;
 
-            AdvancedDataGridView xhGrid = this.advancedDataGridView4;
+            Smart.CustomComponents.EnhancedDataGridView xhGrid = this.advancedDataGridView4;
             if (xhGrid == null || e.RowIndex >= xhGrid.Rows.Count) return;
 
             DataGridViewRow row = xhGrid.Rows[e.RowIndex];
@@ -652,7 +651,7 @@ WHERE 项目编号 = @id;";
             if (_isRecalculating || _isReloading) return;
             if (e.RowIndex < 0) return;
 
-            AdvancedDataGridView thGrid = this.advancedDataGridView9;
+            Smart.CustomComponents.EnhancedDataGridView thGrid = this.advancedDataGridView9;
             if (thGrid == null || e.RowIndex >= thGrid.Rows.Count) return;
 
             DataGridViewRow row = thGrid.Rows[e.RowIndex];

@@ -10,7 +10,6 @@ using System.Windows.Forms;
 
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.EditorInput;
-using Zuby.ADGV;
 
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using AcadDoc = Autodesk.AutoCAD.ApplicationServices.Document;

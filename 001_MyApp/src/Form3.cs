@@ -176,20 +176,49 @@ namespace MyApp
         private static string _aiPendingTbl;
         private static DateTime _lastDwgSaveTime;
 
+        static Form3()
+        {
+            // 项目信息表的 16 列(与 EnsureQuoteDbExists 建表语句一致)
+            ProjectInfoColumns = new string[] {
+                "项目编号", "项目名称", "客户名称", "客户地址", "联系人", "联系电话", "项目日期", "备注",
+                "成套厂名称", "成套厂地址", "成套厂联系人", "成套厂联系电话", "单台小数位", "单台取整方式", "项目小数位", "项目取整方式" };
+            // 重算公式写出的数值列(元件/箱号/图号/项目),表格里按 double 处理
+            s_公式列集合 = new HashSet<string> {
+                "采购单价", "采购价", "报出单价", "报出价",
+                "单台成本", "成本价", "单台报出", "利润", "利润率", "毛利率",
+                "箱柜数量", "单价", "总价", "成本总价", "毛利",
+                "箱柜台数", "报出总价" };
+            _specMatchCache = new Dictionary<string, string>();
+            _specMatchCacheLock = new object();
+            _aiLock = new object();
+            _aiPendingSpecs = new List<string>();
+            _prefixRules = new List<string[]>();
+            // 国标类组代码(前 2 位字母) → 标准品类名
+            s_GbClassCodes = new System.Collections.Hashtable {
+                { "DW", "万能式断路器" }, { "DZ", "塑壳断路器" }, { "CJ", "交流接触器" }, { "JR", "热过载继电器" },
+                { "LA", "按钮" }, { "HD", "隔离开关" }, { "HS", "隔离开关" }, { "HR", "隔离开关" }, { "RT", "熔断器" } };
+            // 内嵌前缀规则 {型号前缀, 元件名称}:CSV 里没有「前缀」行时使用
+            s_BuiltinPrefixRules = new string[,] {
+                { "HUWI", "万能式断路器" }, { "YLEM", "智能断路器" }, { "CW", "万能式断路器" }, { "BM3", "塑壳断路器" },
+                { "NSXM", "塑壳断路器" }, { "NSX", "塑壳断路器" }, { "IC65", "小型断路器" }, { "VIGI", "漏电断路器" },
+                { "LC1", "交流接触器" }, { "LR", "热过载继电器" }, { "SH", "小型断路器" },
+                { "3RT", "交流接触器" }, { "5SL", "小型断路器" } };
+        }
+
         private System.ComponentModel.IContainer components = null;
         private System.Windows.Forms.TabControl tabControl2;
         private System.Windows.Forms.TabPage tabPage3;
-        private Zuby.ADGV.AdvancedDataGridView advancedDataGridView6;
+        private Smart.CustomComponents.EnhancedDataGridView advancedDataGridView6;
         private System.Windows.Forms.Panel panel1;
         private System.Windows.Forms.Button button28;
         private System.Windows.Forms.TextBox textBox1;
         private WinFormsComboBox comboBox2;
         private System.Windows.Forms.TabPage tabPage4;
         private System.Windows.Forms.SplitContainer splitContainer2;
-        private Zuby.ADGV.AdvancedDataGridView advancedDataGridView9;
+        private Smart.CustomComponents.EnhancedDataGridView advancedDataGridView9;
         private System.Windows.Forms.SplitContainer splitContainer3;
-        private Zuby.ADGV.AdvancedDataGridView advancedDataGridView4;
-        private Zuby.ADGV.AdvancedDataGridView advancedDataGridView5;
+        private Smart.CustomComponents.EnhancedDataGridView advancedDataGridView4;
+        private Smart.CustomComponents.EnhancedDataGridView advancedDataGridView5;
         private System.Windows.Forms.ToolStrip toolStrip1;
         private System.Windows.Forms.ToolStripButton toolStripButton1;
         private System.Windows.Forms.ToolStripButton toolStripButton5;

@@ -243,7 +243,6 @@ namespace MyApp
             this.lbl项目编号.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl项目编号.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl项目编号.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl项目编号.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl项目编号.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.lbl项目编号.UseCompatibleTextRendering = false;
             this.lbl项目编号.UseMnemonic = true;
@@ -295,7 +294,6 @@ namespace MyApp
             this.lbl项目日期.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl项目日期.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl项目日期.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl项目日期.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl项目日期.TextAlign = System.Drawing.ContentAlignment.TopLeft;
             this.lbl项目日期.UseCompatibleTextRendering = false;
             this.lbl项目日期.UseMnemonic = true;
@@ -347,7 +345,6 @@ namespace MyApp
             this.lbl项目名称.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl项目名称.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl项目名称.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl项目名称.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl项目名称.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.lbl项目名称.UseCompatibleTextRendering = false;
             this.lbl项目名称.UseMnemonic = true;
@@ -398,7 +395,6 @@ namespace MyApp
             this.lbl客户名称.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl客户名称.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl客户名称.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl客户名称.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl客户名称.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.lbl客户名称.UseCompatibleTextRendering = false;
             this.lbl客户名称.UseMnemonic = true;
@@ -476,7 +472,6 @@ namespace MyApp
             this.lbl客户地址.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl客户地址.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl客户地址.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl客户地址.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl客户地址.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.lbl客户地址.UseCompatibleTextRendering = false;
             this.lbl客户地址.UseMnemonic = true;
@@ -527,7 +522,6 @@ namespace MyApp
             this.lbl联系人.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl联系人.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl联系人.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl联系人.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl联系人.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.lbl联系人.UseCompatibleTextRendering = false;
             this.lbl联系人.UseMnemonic = true;
@@ -578,7 +572,6 @@ namespace MyApp
             this.lbl联系电话.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl联系电话.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl联系电话.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl联系电话.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl联系电话.TextAlign = System.Drawing.ContentAlignment.TopLeft;
             this.lbl联系电话.UseCompatibleTextRendering = false;
             this.lbl联系电话.UseMnemonic = true;
@@ -629,7 +622,6 @@ namespace MyApp
             this.lbl成套厂名称.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl成套厂名称.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl成套厂名称.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl成套厂名称.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl成套厂名称.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.lbl成套厂名称.UseCompatibleTextRendering = false;
             this.lbl成套厂名称.UseMnemonic = true;
@@ -680,7 +672,6 @@ namespace MyApp
             this.lbl成套厂地址.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl成套厂地址.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl成套厂地址.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl成套厂地址.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl成套厂地址.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.lbl成套厂地址.UseCompatibleTextRendering = false;
             this.lbl成套厂地址.UseMnemonic = true;
@@ -731,7 +722,6 @@ namespace MyApp
             this.lbl成套厂联系人.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl成套厂联系人.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl成套厂联系人.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl成套厂联系人.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl成套厂联系人.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.lbl成套厂联系人.UseCompatibleTextRendering = false;
             this.lbl成套厂联系人.UseMnemonic = true;
@@ -782,7 +772,6 @@ namespace MyApp
             this.lbl成套厂联系电话.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl成套厂联系电话.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl成套厂联系电话.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl成套厂联系电话.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl成套厂联系电话.TextAlign = System.Drawing.ContentAlignment.TopLeft;
             this.lbl成套厂联系电话.UseCompatibleTextRendering = false;
             this.lbl成套厂联系电话.UseMnemonic = true;
@@ -833,7 +822,6 @@ namespace MyApp
             this.lbl报出方式.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl报出方式.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl报出方式.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl报出方式.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl报出方式.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.lbl报出方式.UseCompatibleTextRendering = false;
             this.lbl报出方式.UseMnemonic = true;
@@ -883,7 +871,6 @@ namespace MyApp
             this.lbl箱柜模板.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl箱柜模板.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl箱柜模板.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl箱柜模板.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl箱柜模板.TextAlign = System.Drawing.ContentAlignment.TopLeft;
             this.lbl箱柜模板.UseCompatibleTextRendering = false;
             this.lbl箱柜模板.UseMnemonic = true;
@@ -932,7 +919,6 @@ namespace MyApp
             this.lbl单台价格.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl单台价格.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl单台价格.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl单台价格.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl单台价格.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.lbl单台价格.UseCompatibleTextRendering = false;
             this.lbl单台价格.UseMnemonic = true;
@@ -982,7 +968,6 @@ namespace MyApp
             this.lbl项目总价.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl项目总价.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl项目总价.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl项目总价.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl项目总价.TextAlign = System.Drawing.ContentAlignment.TopLeft;
             this.lbl项目总价.UseCompatibleTextRendering = false;
             this.lbl项目总价.UseMnemonic = true;
@@ -1005,7 +990,6 @@ namespace MyApp
             this.lbl备注.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.lbl备注.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.lbl备注.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.lbl备注.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.lbl备注.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.lbl备注.UseCompatibleTextRendering = false;
             this.lbl备注.UseMnemonic = true;
@@ -1137,7 +1121,6 @@ namespace MyApp
             this.label1.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.label1.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.label1.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.label1.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.label1.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.label1.UseCompatibleTextRendering = false;
             this.label1.UseMnemonic = true;
@@ -1160,7 +1143,6 @@ namespace MyApp
             this.label2.BorderStyle = System.Windows.Forms.BorderStyle.None;
             this.label2.FlatStyle = System.Windows.Forms.FlatStyle.Standard;
             this.label2.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.label2.LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off;
             this.label2.TextAlign = System.Drawing.ContentAlignment.TopLeft;
             this.label2.UseCompatibleTextRendering = false;
             this.label2.UseMnemonic = true;

@@ -319,6 +319,9 @@ namespace Smart.CustomComponents.DockWindows
                             _collection.Add(new DockWindowItem
                             {
                                 ClassName = UniqueClassName(Sanitize(kv.Key)),
+                                // The layout key is kept as PersistString, which the duplicate check
+                                // above compares, so importing the same layout again adds nothing.
+                                PersistString = kv.Key,
                                 Title = kv.Key,
                                 DockState = kv.Value
                             });
@@ -375,7 +378,7 @@ namespace Smart.CustomComponents.DockWindows
             return sb.ToString();
         }
 
-        private static string StateName(DockState state)
+        internal static string StateName(DockState state)
         {
             switch (state)
             {

@@ -1,0 +1,25 @@
+using System.ComponentModel;
+using System.Drawing.Design;
+using System.Windows.Forms;
+
+namespace Smart.CustomComponents.DockWindows
+{
+    /// <summary>
+    /// 设计时承载停靠窗口清单的控件；清单由 <see cref="DockWindowsEditor"/> 就地编辑。
+    /// </summary>
+    public class DockSurface : Control
+    {
+        private readonly DockWindowItemCollection _dockWindows = new DockWindowItemCollection();
+
+        /// <summary>
+        /// The collection is never replaced: the editor changes this instance and then reports
+        /// the property as changed.
+        /// </summary>
+        [Editor(typeof(DockWindowsEditor), typeof(UITypeEditor))]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Content)]
+        public DockWindowItemCollection DockWindows
+        {
+            get { return _dockWindows; }
+        }
+    }
+}
