@@ -10,6 +10,8 @@ internal static class MonoDialogs
 {
     public static IDisposable Answer(string fileToOpen)
     {
+        // Mono's file dialog opens on the desktop folder and keeps asking about it when it is missing.
+        System.IO.Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.DoNotVerify));
         var timer = new Timer { Interval = 100 };
         timer.Tick += (s, e) =>
         {
