@@ -16,5 +16,17 @@ namespace MyApp
             MainForm.Show();
             MainForm.Activate();
         }
+
+        /// <summary>扒图号(报价窗口工具栏 扒图号 发送)</summary>
+        [CommandMethod("CADPATU")]
+        public static void CadPaTu() { PaTextSelector.Pick(PaMode.Tuhao); }
+
+        /// <summary>扒箱号(挂在报价窗口当前选中的图号下)</summary>
+        [CommandMethod("CADPAXH")]
+        public static void CadPaXh() { PaTextSelector.Pick(PaMode.Xianghao); }
+
+        /// <summary>扒元件(挂在报价窗口当前选中的箱号下)</summary>
+        [CommandMethod("CADPAYJ")]
+        public static void CadPaYj() { PaTextSelector.Pick(PaMode.Yuanjian); }
     }
 }

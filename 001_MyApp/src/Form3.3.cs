@@ -536,8 +536,9 @@ namespace MyApp
         }
 
         /// <summary>
-        /// Unlike EnsureXianghaoTableExists, this writes no index row and includes a 箱名 column but
-        /// no handle columns. The caller must register the table itself.
+        /// Unlike EnsureXianghaoTableExists, this writes no index row and includes a 箱名 column; the
+        /// handle columns are added after it, as the readers that scan every 箱号 table need them.
+        /// The caller must register the table itself.
         /// </summary>
         private void CreateXianghaoTable(string projectId, string realTableName)
         {
@@ -557,6 +558,7 @@ namespace MyApp
                     {
                         cmd.ExecuteNonQuery();
                     }
+                    EnsureColumns(conn, "\"" + realTableName + "\"", new[] { "框Handle", "文本Handle" });
                 }
             }
             catch

@@ -402,25 +402,24 @@ namespace MyApp
                 }
                 if (targetFile == null) { Log("[AI入库] 未找到用户库CSV,跳过"); return; }
 
-                // GBK is used for both reading and appending, so the AI lines match the encoding
-                // the file is read with.
-                Encoding gbk = Encoding.GetEncoding("GBK");
+                // The file's own encoding, as the library reader detects it, is used for both
+                // reading and appending, so the AI lines read back as they were written.
+                Encoding enc;
+                using (FileStream efs = File.Open(targetFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) enc = DetectCsvEncoding(efs);
                 // 2) 读已有规格集合(第 2 列)
                 HashSet<string> existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 // FileShare.ReadWrite lets the read succeed while another process has the CSV open
                 // for writing.
                 using (FileStream rfs = File.Open(targetFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (StreamReader rr = new StreamReader(rfs, gbk))
+                using (StreamReader rr = new StreamReader(rfs, enc))
                 {
                     string rl;
                     while ((rl = rr.ReadLine()) != null)
                     {
                         if (string.IsNullOrWhiteSpace(rl)) continue;
-                        int comma = rl.IndexOf(',');
-                        // Everything after the first comma is taken, so for a 10-column line the
-                        // stored key is "spec,只,1,...". Only a line whose second field is the last
-                        // one matches the spec by itself.
-                        if (comma > 0) existing.Add(rl.Substring(comma + 1).Trim());
+                        // The key is the second field, the spec, as the library reader splits it.
+                        string[] cells = SplitCsvLine(rl);
+                        if (cells.Length > 1) existing.Add(cells[1].Trim());
                     }
                 }
                 // 3) 构建待追加行(跳过已存在规格)
@@ -449,7 +448,7 @@ namespace MyApp
                         // The StreamWriter is created per attempt. A partial write before an
                         // IOException can leave some lines appended and repeat them on retry.
                         using (FileStream afs = new FileStream(targetFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
-                        using (StreamWriter aw = new StreamWriter(afs, gbk))
+                        using (StreamWriter aw = new StreamWriter(afs, enc))
                         {
                             foreach (string line in appendLines)
                             {
@@ -496,7 +495,7 @@ namespace MyApp
                 using (var conn = new System.Data.SQLite.SQLiteConnection(GetConnString(dbPath)))
                 {
                     conn.Open();
-                    using (var cmd = new System.Data.SQLite.SQLiteCommand("SELECT 表名 FROM 表索引 WHERE 图号=@t LIMIT 1;", conn))
+                    using (var cmd = new System.Data.SQLite.SQLiteCommand("SELECT 实际表名 FROM 表索引 WHERE 图号=@t LIMIT 1;", conn))
                     {
                         cmd.Parameters.AddWithValue("@t", tuhao);
                         var v = cmd.ExecuteScalar();
@@ -604,6 +603,12 @@ namespace MyApp
             // The same gate is applied again because the config may have changed between queuing
             // and running.
             if (!cfg.Enabled || string.IsNullOrWhiteSpace(cfg.ApiKey)) return results;
+            // 已答过的规格取本地缓存,只把其余的发给 AI
+            Hashtable cache = LoadDsCache();
+            List<string> ask = new List<string>();
+            foreach (string sp in specs) { if (cache.ContainsKey(sp)) results[sp] = cache[sp]; else ask.Add(sp); }
+            if (ask.Count == 0) return results;
+            specs = ask;
 
             // 构建 prompt
             StringBuilder prompt = new StringBuilder();
@@ -715,7 +720,9 @@ namespace MyApp
                         val = ruleName;
                     }
                     results[key] = val;
+                    cache[key] = val;
                 }
+                SaveDsCache();
                 Log("[DeepSeek] 识别 " + specs.Count + " 条,返回 " + results.Count + " 条结果");
             }
             catch (Exception ex)

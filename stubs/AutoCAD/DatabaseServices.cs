@@ -2,9 +2,12 @@
 // The drawing is an entity store read from and written to a plain text file of this stand-in's own
 // format (not DWG): one object a line, fields split by tabs, lines starting with # are comments.
 //   TEXT   handle  layer  x  y  height  text
+//   MTEXT  handle  layer  x  y  height  contents (top-left corner; lines split by \P)
+//   PLINE  handle  layer  closed (0/1)  x1  y1  x2  y2 ...
 //   GROUP  handle  name   member handles...
 // Handles are hex. Changes apply at once: a transaction only marks the work, it holds no undo.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -65,12 +68,26 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             { "TEXT", () => new DBText() },
             { "GROUP", () => new Group() },
+            { "MTEXT", () => new MText() },
+            { "PLINE", () => new Polyline() },
         };
 
         private readonly SortedDictionary<long, DBObject> _objects = new SortedDictionary<long, DBObject>();
         private long _nextHandle = 0x100;
 
-        public Database() { TransactionManager = new TransactionManager(); }
+        private readonly BlockTableRecord _modelSpace = new BlockTableRecord();
+        private readonly DBDictionary _groups = new DBDictionary();
+
+        public Database()
+        {
+            TransactionManager = new TransactionManager();
+            _modelSpace.Db = _groups.Db = this;
+        }
+
+        /// <summary>Model space: its record appends entities and lists the live ones.</summary>
+        public ObjectId CurrentSpaceId { get { return _modelSpace.ObjectId; } }
+        /// <summary>The group dictionary: SetAt adds a group to the drawing.</summary>
+        public ObjectId GroupDictionaryId { get { return _groups.ObjectId; } }
 
         public string Filename { get; private set; } = "";
         public TransactionManager TransactionManager { get; }
@@ -141,6 +158,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal Transaction() { }
         public DBObject GetObject(ObjectId id, OpenMode mode) { return id.Object; }
+        /// <summary>Nothing to do: the object went into the drawing when it was appended.</summary>
+        public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
         public void Commit() { }
         public void Dispose() { }
     }
@@ -218,8 +237,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class Group : DBObject
     {
+        public Group() { }
+        /// <summary>The description and selectable flag are not kept by the stand-in.</summary>
+        public Group(string description, bool selectable) { }
+
         public string Name { get; set; } = "*A";
         internal List<long> Members = new List<long>();
+
+        public void Append(ObjectId id) { Members.Add(id.Handle.Value); }
 
         /// <summary>The ids of the group's entities that are still in the drawing.</summary>
         public ObjectId[] GetAllEntityIds()
@@ -245,5 +270,117 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             return new[] { Name }.Concat(Members.Select(h => h.ToString("X")));
         }
+    }
+
+    public sealed class MText : Entity
+    {
+        public Point3d Location { get; set; }
+        public double TextHeight { get; set; } = 2.5;
+        public string Contents { get; set; } = "";
+        /// <summary>The text without format codes: each paragraph break \P becomes a line break.</summary>
+        public string Text { get { return Contents.Replace("\\P", "\r\n"); } }
+
+        // Location is the top-left corner; a line is 1.5 heights apart, widths as for DBText.
+        public override Extents3d GeometricExtents
+        {
+            get
+            {
+                var lines = Contents.Split(new[] { "\\P" }, StringSplitOptions.None);
+                double w = lines.Max(l => l.Sum(c => c >= 0x2E80 ? TextHeight : TextHeight * 0.7));
+                double h = TextHeight * (1.5 * lines.Length - 0.5);
+                return new Extents3d(new Point3d(Location.X, Location.Y - h, Location.Z), new Point3d(Location.X + w, Location.Y, Location.Z));
+            }
+        }
+
+        internal override string Kind { get { return "MTEXT"; } }
+
+        internal override void Read(string[] f)
+        {
+            Layer = f[2];
+            Location = new Point3d(Database.Num(f[3]), Database.Num(f[4]), 0);
+            TextHeight = Database.Num(f[5]);
+            Contents = f[6];
+        }
+
+        internal override IEnumerable<string> Fields()
+        {
+            return new[] { Layer, Database.Num(Location.X), Database.Num(Location.Y), Database.Num(TextHeight), Contents };
+        }
+    }
+
+    /// <summary>A lightweight polyline of straight segments (bulges and widths are not kept).</summary>
+    public sealed class Polyline : Entity
+    {
+        private readonly List<Point2d> _points = new List<Point2d>();
+
+        public bool Closed { get; set; }
+
+        public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) { _points.Insert(index, pt); }
+
+        public override Extents3d GeometricExtents
+        {
+            get
+            {
+                return new Extents3d(new Point3d(_points.Min(p => p.X), _points.Min(p => p.Y), 0),
+                                     new Point3d(_points.Max(p => p.X), _points.Max(p => p.Y), 0));
+            }
+        }
+
+        internal override string Kind { get { return "PLINE"; } }
+
+        internal override void Read(string[] f)
+        {
+            Layer = f[2];
+            Closed = f[3] == "1";
+            for (int i = 4; i + 1 < f.Length; i += 2) _points.Add(new Point2d(Database.Num(f[i]), Database.Num(f[i + 1])));
+        }
+
+        internal override IEnumerable<string> Fields()
+        {
+            return new[] { Layer, Closed ? "1" : "0" }.Concat(_points.SelectMany(p => new[] { Database.Num(p.X), Database.Num(p.Y) }));
+        }
+    }
+
+    /// <summary>The model space record: AppendEntity adds an entity to the drawing; enumerating it gives the live entities.</summary>
+    public sealed class BlockTableRecord : DBObject, IEnumerable<ObjectId>
+    {
+        internal BlockTableRecord() { }
+
+        public ObjectId AppendEntity(Entity entity)
+        {
+            Db.Add(entity);
+            return entity.ObjectId;
+        }
+
+        public IEnumerator<ObjectId> GetEnumerator()
+        {
+            return Db.Objects.OfType<Entity>().Where(e => !e.IsErased).Select(e => e.ObjectId).ToList().GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+
+        // Not a line of the drawing file: the record is the drawing's own.
+        internal override string Kind { get { return "BLOCK"; } }
+        internal override void Read(string[] f) { }
+        internal override IEnumerable<string> Fields() { return new string[0]; }
+    }
+
+    /// <summary>The group dictionary.</summary>
+    public sealed class DBDictionary : DBObject
+    {
+        internal DBDictionary() { }
+
+        /// <summary>Adds the object to the drawing under this name; "*" keeps a group anonymous (*A).</summary>
+        public ObjectId SetAt(string searchKey, DBObject newValue)
+        {
+            Db.Add(newValue);
+            var group = newValue as Group;
+            if (group != null && searchKey != "*") group.Name = searchKey;
+            return newValue.ObjectId;
+        }
+
+        internal override string Kind { get { return "DICTIONARY"; } }
+        internal override void Read(string[] f) { }
+        internal override IEnumerable<string> Fields() { return new string[0]; }
     }
 }

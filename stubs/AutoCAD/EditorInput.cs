@@ -1,5 +1,8 @@
 // A plain stand-in for the AutoCAD .NET API (not AutoCAD): only the members MyApp calls.
 // There is no drawing display: the editor keeps the current view's numbers and nothing is drawn.
+// Nobody picks in a drawing either: the host sets the selection that GetSelection returns.
+using System;
+using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 
@@ -9,6 +12,7 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         private Point2d _center;
         private double _width = 420, _height = 297;
+        private ObjectId[] _implied = new ObjectId[0];
 
         internal Editor(Database db)
         {
@@ -42,8 +46,47 @@ namespace Autodesk.AutoCAD.EditorInput
             _height = view.Height;
         }
 
+        /// <summary>The host's selection (the user's pick in the drawing) for the next GetSelection.</summary>
+        public void SetImpliedSelection(ObjectId[] selectedObjects) { _implied = selectedObjects ?? new ObjectId[0]; }
+
+        /// <summary>
+        /// Prompts on the command line and returns the implied selection's live objects, once. With none
+        /// the user picked nothing: the status is Error and there is no value.
+        /// </summary>
+        public PromptSelectionResult GetSelection(PromptSelectionOptions options)
+        {
+            WriteMessage(options.MessageForAdding);
+            ObjectId[] ids = _implied.Where(id => !id.IsNull && !id.Object.IsErased).ToArray();
+            _implied = new ObjectId[0];
+            return new PromptSelectionResult(ids.Length > 0 ? PromptStatus.OK : PromptStatus.Error, ids.Length > 0 ? new SelectionSet(ids) : null);
+        }
+
+        /// <summary>Writes to the command line (the console).</summary>
+        public void WriteMessage(string message) { Console.Write(message); }
+
         public void UpdateScreen() { }
 
         public void Regen() { }
+    }
+
+    public enum PromptStatus { Error, OK }
+
+    public sealed class PromptSelectionOptions
+    {
+        public string MessageForAdding { get; set; } = "";
+    }
+
+    public sealed class PromptSelectionResult
+    {
+        internal PromptSelectionResult(PromptStatus status, SelectionSet value) { Status = status; Value = value; }
+        public PromptStatus Status { get; }
+        public SelectionSet Value { get; }
+    }
+
+    public sealed class SelectionSet
+    {
+        private readonly ObjectId[] _ids;
+        internal SelectionSet(ObjectId[] ids) { _ids = ids; }
+        public ObjectId[] GetObjectIds() { return (ObjectId[])_ids.Clone(); }
     }
 }
