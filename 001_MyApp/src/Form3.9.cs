@@ -574,6 +574,15 @@ namespace MyApp
                 if (!string.IsNullOrWhiteSpace(g) && !guigeList.Contains(g)) guigeList.Add(g);
             }
 
+            // The bound rows are read before the save below: under Mono the save's AcceptChanges
+            // rebinds the grid, and the grid rows picked above then lose their data rows.
+            var dataRows = new List<System.Data.DataRow>();
+            foreach (var dgvRow in rows)
+            {
+                var drv = dgvRow.DataBoundItem as System.Data.DataRowView;
+                if (drv != null && drv.Row != null) dataRows.Add(drv.Row);
+            }
+
             string preserveTuhao = _currentTuhao;
             string preserveXianghao = _currentXianghao;
             try
@@ -585,12 +594,6 @@ namespace MyApp
                     MessageBox.Show(this, "元件表为空,无法合并。", "合并元件",
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
-                }
-                var dataRows = new List<System.Data.DataRow>();
-                foreach (var dgvRow in rows)
-                {
-                    var drv = dgvRow.DataBoundItem as System.Data.DataRowView;
-                    if (drv != null && drv.Row != null) dataRows.Add(drv.Row);
                 }
                 if (dataRows.Count < 2)
                 {

@@ -15,7 +15,7 @@ using Xunit;
 /// </summary>
 public class Form3JobsTests
 {
-    private static readonly string PluginDir = Path.GetDirectoryName(typeof(MyApp.Form3).Assembly.Location);
+    private static readonly string PluginDir = Path.GetDirectoryName(new Uri(typeof(MyApp.Form3).Assembly.CodeBase).LocalPath);
     private readonly List<string> _captions = new List<string>();
 
     private static IEnumerable<Control> All(Control c)
@@ -66,7 +66,7 @@ public class Form3JobsTests
 
     /// <summary>
     /// Answers each modal window as it shows, in turn, with the given actions; windows beyond them
-    /// (message boxes) get Yes or OK. Captions are kept. A window still open after 5 s is closed.
+    /// (message boxes) get Yes or OK and their captions are kept. A window still open after 5 s is closed.
     /// </summary>
     private IDisposable Answer(params Action<Form>[] answers)
     {
@@ -79,9 +79,9 @@ public class Form3JobsTests
             {
                 if (seen.ContainsKey(f)) { if ((DateTime.Now - seen[f]).TotalSeconds > 5) f.Close(); continue; }
                 seen[f] = DateTime.Now;
+                if (queue.Count > 0) { queue.Dequeue()(f); continue; }
                 _captions.Add(f.Text);
-                if (queue.Count > 0) queue.Dequeue()(f);
-                else (Button(f, "Yes") ?? Button(f, "OK"))?.PerformClick();
+                (Button(f, "Yes") ?? Button(f, "OK"))?.PerformClick();
             }
         };
         timer.Start();
@@ -143,28 +143,279 @@ public class Form3JobsTests
         CadSession.Run(steps);
     }
 
+    /// <summary>Sets the search field and text and clicks 查找; returns the project numbers left in the grid.</summary>
+    private static List<string> Search(string field, string text)
+    {
+        var find = Button(CadSession.Form, "查找");
+        find.Parent.Controls.OfType<ComboBox>().First().Text = field;
+        find.Parent.Controls.OfType<TextBox>().First().Text = text;
+        find.PerformClick();
+        return Column("项目编号", "项目编号");
+    }
+
+    private static double Number(string grid, int row, string column)
+    {
+        return Convert.ToDouble(Grid(grid).Rows[row].Cells.Cast<DataGridViewCell>().First(c => c.OwningColumn.HeaderText == column).Value);
+    }
+
+    [Fact]
+    public void NewProjectTakesTheDatePlusADailyCounterAndWritesItsInfo()
+    {
+        string tag = Unique("N"), a = null, b = null;
+        List<string> ids = null, afterCancel = null;
+        Run(() =>
+        {
+            a = NewProject(tag + "-a", "ACME");
+            b = NewProject(tag + "-b", "Beta");
+            ids = Column("项目编号", "项目编号");
+            using (Answer(d => Button(d, "取消").PerformClick())) Click("新建项目");
+            afterCancel = Column("项目编号", "项目编号");
+        });
+        Assert.StartsWith(DateTime.Today.ToString("yyyyMMdd"), a);
+        Assert.Equal(long.Parse(a) + 1, long.Parse(b));
+        Assert.Contains(a, ids);
+        Assert.Contains(b, ids);
+        Assert.Equal(ids, afterCancel);
+        Assert.Equal(new[] { b + "|" + tag + "-b|Beta|" + DateTime.Today.ToString("yyyy-MM-dd") },
+            Query(QuoteDb(b), "SELECT 项目编号, 项目名称, 客户名称, 项目日期 FROM 项目信息"));
+    }
+
+    [Fact]
+    public void SearchFiltersByNameNumberOrCustomerAndNoTextShowsAll()
+    {
+        string tag = Unique("S"), a = null, b = null;
+        List<string> byName = null, byNumber = null, byCustomer = null, none = null, all = null;
+        Run(() =>
+        {
+            a = NewProject(tag + "-north", tag + "-customer");
+            b = NewProject(tag + "-south", tag + "-customer");
+            byName = Search("项目名称", tag + "-nor");
+            byNumber = Search("项目编号", b);
+            byCustomer = Search("客户名称", tag);
+            using (Answer()) none = Search("项目名称", tag + "-west");
+            all = Search("项目名称", "");
+        });
+        Assert.Equal(new[] { a }, byName);
+        Assert.Equal(new[] { b }, byNumber);
+        Assert.Equal(new[] { a, b }, byCustomer);
+        Assert.Empty(none);
+        Assert.Equal(new[] { "查找" }, _captions);
+        Assert.Contains(a, all);
+        Assert.True(all.Count > 2);
+    }
+
+    [Fact]
+    public void DeleteProjectAsksThenRemovesItsRowAndQuoteDatabase()
+    {
+        string a = null, b = null;
+        List<string> afterNo = null, afterYes = null;
+        Run(() =>
+        {
+            a = NewProject(Unique("D"), "ACME");
+            b = NewProject(Unique("D"), "ACME");
+            Select("项目编号", Column("项目编号", "项目编号").IndexOf(a));
+            using (Answer(d => Button(d, "No").PerformClick())) Click("删除项目");
+            afterNo = Column("项目编号", "项目编号");
+            using (Answer()) Click("删除项目");
+            afterYes = Column("项目编号", "项目编号");
+        });
+        Assert.Contains(a, afterNo);
+        Assert.DoesNotContain(a, afterYes);
+        Assert.Contains(b, afterYes);
+        Assert.False(File.Exists(QuoteDb(a)));
+        Assert.True(File.Exists(QuoteDb(b)));
+    }
+
+    [Fact]
+    public void DoubleClickEntersAProjectAndTheQuoteTabShowsItsDrawingNumbers()
+    {
+        List<string> inB = null, inA = null;
+        string tab = null;
+        Run(() =>
+        {
+            string a = Enter(Unique("E"));
+            Menu("图号", "新建图号");
+            Menu("图号", "新建图号");
+            Enter(Unique("E"));
+            inB = Column("图号", "图号");
+            All(CadSession.Form).OfType<TabControl>().First().SelectedIndex = 0;
+            DoubleClick("项目编号", Column("项目编号", "项目编号").IndexOf(a));
+            tab = All(CadSession.Form).OfType<TabControl>().First().SelectedTab.Text;
+            inA = Column("图号", "图号");
+        });
+        Assert.Empty(inB);
+        Assert.Equal("报价", tab);
+        Assert.Equal(new[] { "新图号1", "新图号2" }, inA);
+    }
+
+    [Fact]
+    public void ContextMenusCreateAndDeleteDrawingNumbersCabinetsAndComponents()
+    {
+        string id = null;
+        var seen = new List<List<string>>();
+        Run(() =>
+        {
+            id = Enter(Unique("M"));
+            Menu("图号", "新建图号"); Menu("图号", "新建图号");
+            Menu("箱号", "新建箱号"); Menu("箱号", "新建箱号");
+            Menu("元件名称", "新建元件"); Menu("元件名称", "新建元件");
+            seen.Add(Column("图号", "图号")); seen.Add(Column("箱号", "箱号")); seen.Add(Column("元件名称", "元件名称"));
+            Select("元件名称", 0); Menu("元件名称", "删除元件");
+            Select("箱号", 0); Menu("箱号", "删除箱号");
+            Select("图号", 0); Menu("图号", "删除图号");
+            seen.Add(Column("图号", "图号")); seen.Add(Column("箱号", "箱号")); seen.Add(Column("元件名称", "序号"));
+        });
+        Assert.Equal(new[] { "新图号1", "新图号2" }, seen[0]);
+        Assert.Equal(new[] { "新箱号1", "新箱号2" }, seen[1]);
+        Assert.Equal(new[] { "新元件1", "新元件2" }, seen[2]);
+        Assert.Equal(new[] { "新图号2" }, seen[3]);
+        Assert.Equal(new[] { "新箱号2" }, seen[4]);
+        Assert.Equal(new[] { "1" }, seen[5]);
+        Assert.Equal(new[] { "1|新图号2" }, Query(QuoteDb(id), "SELECT 序号, 图号 FROM advancedDataGridView9Table"));
+        Assert.Empty(Query(QuoteDb(id), "SELECT * FROM 表索引 WHERE 图号 = '新图号1'"));
+    }
+
     [Fact]
     public void MergeJoinsTheSelectedComponentsIntoTheTopOne()
     {
-        List<string> names = null, stored = null;
+        string id = null;
+        List<string> before = null, afterOne = null, after = null;
         Run(() =>
         {
-            Enter(Unique("Merge"));
+            id = Enter(Unique("J"));
             Menu("图号", "新建图号");
             Menu("箱号", "新建箱号");
             Menu("元件名称", "新建元件"); Menu("元件名称", "新建元件"); Menu("元件名称", "新建元件");
-            Select("元件名称", 1, 2);
-            var rws = Grid("元件名称").SelectedRows.Cast<DataGridViewRow>().ToList();
-            Console.WriteLine("before " + string.Join(",", rws.Select(r => r.Index + ":" + (r.DataBoundItem != null) + ":" + (r.DataGridView != null))));
-            Grid("元件名称").EndEdit();
-            Console.WriteLine("endedit " + string.Join(",", rws.Select(r => r.Index + ":" + (r.DataBoundItem != null) + ":" + (r.DataGridView != null))));
-            var dt = (DataTable)Grid("元件名称").DataSource; Console.WriteLine("changes " + (dt.GetChanges() != null));
-            dt.AcceptChanges();
-            Console.WriteLine("after " + string.Join(",", rws.Select(r => r.Index + ":" + (r.DataBoundItem != null) + ":" + (r.DataGridView != null))));
+            before = Column("元件名称", "元件名称");
+            Select("元件名称", 1);
             using (Answer()) Menu("元件名称", "合并元件");
-            names = Column("元件名称", "元件名称");
+            afterOne = Column("元件名称", "元件名称");
+            Select("元件名称", 1, 2);
+            Menu("元件名称", "合并元件");
+            after = Column("元件名称", "元件名称");
         });
-        Assert.Equal(new string[0], _captions);
-        Assert.Equal(new[] { "新元件1", "新元件2新元件3" }, names);
+        Assert.Equal(new[] { "合并元件" }, _captions);
+        Assert.Equal(before, afterOne);
+        Assert.Equal(new[] { before[0], before[1] + before[2] }, after);
+        string table = Query(QuoteDb(id), "SELECT 实际表名 FROM 表索引 WHERE 类型 = '元件'").Single();
+        Assert.Equal(new[] { "1|" + before[0], "2|" + before[1] + before[2] }, Query(QuoteDb(id), "SELECT 序号, 元件名称 FROM \"" + table + "\" ORDER BY rowid"));
+    }
+
+    [Fact]
+    public void MoveItemsReorderRowsRenumberAndSave()
+    {
+        string id = null;
+        List<string> n = null;
+        var seen = new List<List<string>>();
+        Action<int, string> move = (row, item) => { Select("元件名称", row); Menu("元件名称", item); seen.Add(Column("元件名称", "元件名称")); };
+        Run(() =>
+        {
+            id = Enter(Unique("V"));
+            Menu("图号", "新建图号"); Menu("图号", "新建图号");
+            Select("图号", 0); Menu("图号", "置底");
+            seen.Add(Column("图号", "图号"));
+            Menu("箱号", "新建箱号");
+            Menu("元件名称", "新建元件"); Menu("元件名称", "新建元件"); Menu("元件名称", "新建元件");
+            n = Column("元件名称", "元件名称");
+            move(2, "置顶");
+            move(0, "向下移动");
+            move(0, "置底");
+            move(2, "向上移动");
+            using (Answer(d => { All(d).OfType<TextBox>().First().Text = "x"; Button(d, "确定").PerformClick(); }))
+                move(0, "移动到...");
+            using (Answer(d => { All(d).OfType<TextBox>().First().Text = "3"; Button(d, "确定").PerformClick(); }))
+                move(0, "移动到...");
+        });
+        Assert.Equal(new[] { "新图号2", "新图号1" }, seen[0]);
+        Assert.Equal(new[] { n[2], n[0], n[1] }, seen[1]);
+        Assert.Equal(new[] { n[0], n[2], n[1] }, seen[2]);
+        Assert.Equal(new[] { n[2], n[1], n[0] }, seen[3]);
+        Assert.Equal(new[] { n[2], n[0], n[1] }, seen[4]);
+        Assert.Equal(seen[4], seen[5]);
+        Assert.Equal(new[] { "移动到" }, _captions);
+        Assert.Equal(new[] { n[0], n[1], n[2] }, seen[6]);
+        string table = Query(QuoteDb(id), "SELECT 实际表名 FROM 表索引 WHERE 类型 = '元件'").Single();
+        Assert.Equal(new[] { "1|" + n[0], "2|" + n[1], "3|" + n[2] }, Query(QuoteDb(id), "SELECT 序号, 元件名称 FROM \"" + table + "\" ORDER BY CAST(序号 AS INTEGER)"));
+    }
+
+    [Fact]
+    public void EditingPricesAndQuantitiesRecalculatesUpToTheProjectAndIsSaved()
+    {
+        string id = null;
+        double[] cabinet = null, drawing = null, project = null;
+        Run(() =>
+        {
+            id = Enter(Unique("P"));
+            Menu("图号", "新建图号");
+            Menu("箱号", "新建箱号");
+            Menu("元件名称", "新建元件"); Menu("元件名称", "新建元件");
+            Edit("元件名称", 0, "表价", "100");
+            Edit("元件名称", 0, "报出系数", "1.2");
+            Edit("元件名称", 1, "表价", "50");
+            Edit("元件名称", 1, "数量", "2");
+            Edit("图号", 0, "台数", "2");
+            cabinet = new[] { Number("箱号", 0, "单台成本"), Number("箱号", 0, "单台报出"), Number("箱号", 0, "利润") };
+            drawing = new[] { Number("图号", 0, "单价"), Number("图号", 0, "总价"), Number("图号", 0, "成本总价") };
+            int row = Column("项目编号", "项目编号").IndexOf(id);
+            project = new[] { Number("项目编号", row, "成本总价"), Number("项目编号", row, "报出总价"), Number("项目编号", row, "利润") };
+            Enter(Unique("P"));
+        });
+        Assert.Equal(new[] { 200d, 220d, 20d }, cabinet);
+        Assert.Equal(new[] { 220d, 440d, 400d }, drawing);
+        Assert.Equal(new[] { 400d, 440d, 40d }, project);
+        string table = Query(QuoteDb(id), "SELECT 实际表名 FROM 表索引 WHERE 类型 = '元件'").Single();
+        Assert.Equal(new[] { "100|1.2|1|120", "50|1|2|100" }, Query(QuoteDb(id), "SELECT 表价, 报出系数, 数量, 报出价 FROM \"" + table + "\" ORDER BY rowid"));
+        Assert.Equal(new[] { "2|440" }, Query(QuoteDb(id), "SELECT 台数, 总价 FROM advancedDataGridView9Table"));
+    }
+
+    [Fact]
+    public void ExportSavesAZipWithTheDatabaseAndMetaWhenNoImporterIsBeside()
+    {
+        string id = null, name = Unique("X"), zip = Path.Combine(Path.GetTempPath(), Unique("cadcj-export-") + ".zip");
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.DoNotVerify));
+        Action<Form> answer = d =>
+        {
+            var list = All(d).OfType<ListView>().FirstOrDefault();
+            var file = All(d).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+            if (list != null) { list.Items.Cast<ListViewItem>().First(i => i.Text == id).Selected = true; Button(d, "导出选中项").PerformClick(); }
+            else if (file != null) { file.Text = zip; Button(d, "Save").PerformClick(); }
+            else { _captions.Add(d.Text); Button(d, "OK").PerformClick(); }
+        };
+        Run(() =>
+        {
+            id = Enter(name);
+            Menu("图号", "新建图号"); Menu("图号", "新建图号");
+            using (Answer(answer, answer, answer)) Click("导出数据");
+        });
+        Assert.Equal(new[] { "导出项目" }, _captions);
+        string dir = Path.Combine(Path.GetTempPath(), Unique("cadcj-unzip-"));
+        ZipFile.ExtractToDirectory(zip, dir);
+        Assert.Equal(new[] { "meta.json", "项目" + id + ".db" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+        string meta = File.ReadAllText(Path.Combine(dir, "meta.json"));
+        Assert.Contains(id, meta);
+        Assert.Contains(name, meta);
+        Assert.Equal(new[] { "新图号1", "新图号2" }, Query(Path.Combine(dir, "项目" + id + ".db"), "SELECT 图号 FROM advancedDataGridView9Table ORDER BY rowid"));
+    }
+
+    [Fact]
+    public void ClosingTheWindowSavesEditsAndProjectTotals()
+    {
+        string id = null;
+        Run(() =>
+        {
+            id = Enter(Unique("C"));
+            Menu("图号", "新建图号");
+            Menu("箱号", "新建箱号");
+            Menu("元件名称", "新建元件"); Menu("元件名称", "新建元件");
+            Edit("元件名称", 0, "表价", "80");
+            Edit("元件名称", 0, "数量", "3");
+            Edit("元件名称", 1, "表价", "10");
+            CadSession.Form.Close();
+        });
+        Assert.True(CadSession.Form.IsDisposed);
+        string table = Query(QuoteDb(id), "SELECT 实际表名 FROM 表索引 WHERE 类型 = '元件'").Single();
+        Assert.Equal(new[] { "80|3|240", "10|1|10" }, Query(QuoteDb(id), "SELECT 表价, 数量, 采购价 FROM \"" + table + "\" ORDER BY rowid"));
+        Assert.Equal(new[] { "250|250" }, Query(Path.Combine(PluginDir, "sjk\\advancedDataGridView6Table.db"),
+            "SELECT 成本总价, 报出总价 FROM advancedDataGridView6Table WHERE 项目编号 = '" + id + "'"));
     }
 }
