@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.SQLite;
 using System.IO;
 using System.IO.Compression;
@@ -66,7 +65,8 @@ public class Form3JobsTests
 
     /// <summary>
     /// Answers each modal window as it shows, in turn, with the given actions; windows beyond them
-    /// (message boxes) get Yes or OK and their captions are kept. A window still open after 5 s is closed.
+    /// (message boxes) get Yes or OK and their captions are kept. A window still open after 5 s, or
+    /// whose answer fails (the failure is kept as a caption), is closed.
     /// </summary>
     private IDisposable Answer(params Action<Form>[] answers)
     {
@@ -79,9 +79,13 @@ public class Form3JobsTests
             {
                 if (seen.ContainsKey(f)) { if ((DateTime.Now - seen[f]).TotalSeconds > 5) f.Close(); continue; }
                 seen[f] = DateTime.Now;
-                if (queue.Count > 0) { queue.Dequeue()(f); continue; }
-                _captions.Add(f.Text);
-                (Button(f, "Yes") ?? Button(f, "OK"))?.PerformClick();
+                try
+                {
+                    if (queue.Count > 0) { queue.Dequeue()(f); continue; }
+                    _captions.Add(f.Text);
+                    (Button(f, "Yes") ?? Button(f, "OK"))?.PerformClick();
+                }
+                catch (Exception ex) { _captions.Add(ex.Message); f.Close(); }
             }
         };
         timer.Start();
@@ -137,10 +141,24 @@ public class Form3JobsTests
         return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
     }
 
+    /// <summary>Runs the steps on the window CADCJ opens; a modal window left unanswered for 10 s is closed and noted.</summary>
     private void Run(params Action[] steps)
     {
         CadSession.OpenDrawing("TEXT\t1A\t0\t10\t10\t3.5\tDQ-101");
-        CadSession.Run(steps);
+        var opened = new Dictionary<Form, DateTime>();
+        using (var guard = new Timer { Interval = 1000 })
+        {
+            guard.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    if (!opened.ContainsKey(f)) opened[f] = DateTime.Now;
+                    else if ((DateTime.Now - opened[f]).TotalSeconds > 10) { _captions.Add("unanswered: " + f.Text); f.Close(); }
+                }
+            };
+            guard.Start();
+            CadSession.Run(steps);
+        }
     }
 
     /// <summary>Sets the search field and text and clicks 查找; returns the project numbers left in the grid.</summary>
@@ -375,9 +393,12 @@ public class Form3JobsTests
         Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.DoNotVerify));
         Action<Form> answer = d =>
         {
-            var list = All(d).OfType<ListView>().FirstOrDefault();
             var file = All(d).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
-            if (list != null) { list.Items.Cast<ListViewItem>().First(i => i.Text == id).Selected = true; Button(d, "导出选中项").PerformClick(); }
+            if (Button(d, "导出选中项") != null)
+            {
+                All(d).OfType<ListView>().Single().Items.Cast<ListViewItem>().First(i => i.Text == id).Selected = true;
+                Button(d, "导出选中项").PerformClick();
+            }
             else if (file != null) { file.Text = zip; Button(d, "Save").PerformClick(); }
             else { _captions.Add(d.Text); Button(d, "OK").PerformClick(); }
         };
