@@ -6,5 +6,5 @@ dotnet build CADCJ.slnx -nologo -v q
 runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 for t in tests/Smart.CustomComponents.Tests tests/MyApp.Tests; do
   name=$(basename "$t")
-  xvfb-run -a mono "$runner" "$t/bin/Debug/net48/$name.dll" -parallel none
+  timeout 900 xvfb-run -a mono "$runner" "$t/bin/Debug/net48/$name.dll" -parallel none
 done
