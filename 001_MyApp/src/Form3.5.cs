@@ -356,10 +356,9 @@ namespace MyApp
             return updated;
         }
 
-        /// <summary>AI 批次完成后只刷新显示元件名称的面板:当前箱号的元件表格(reloadLib=true 时先重读用户库)。</summary>
-        private void SpecNameLibRefreshPanelOnly(bool reloadLib)
+        /// <summary>AI 批次完成后只刷新显示元件名称的面板:当前箱号的元件表格(参数按调用处保留,不使用)。</summary>
+        private void SpecNameLibRefreshPanelOnly(bool unused)
         {
-            if (reloadLib) EnsureUserLibCsvLoaded();
             if (string.IsNullOrWhiteSpace(_currentXianghao)) return;
             ReloadYuanjianByXianghao(_currentProjectId, _currentTuhao, _currentXianghao);
         }
@@ -405,13 +404,12 @@ namespace MyApp
                 // The file's own encoding, as the library reader detects it, is used for both
                 // reading and appending, so the AI lines read back as they were written.
                 Encoding enc;
-                using (FileStream efs = File.Open(targetFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) enc = DetectCsvEncoding(efs);
                 // 2) 读已有规格集合(第 2 列)
                 HashSet<string> existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 // FileShare.ReadWrite lets the read succeed while another process has the CSV open
                 // for writing.
                 using (FileStream rfs = File.Open(targetFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (StreamReader rr = new StreamReader(rfs, enc))
+                using (StreamReader rr = new StreamReader(rfs, enc = DetectCsvEncoding(rfs)))
                 {
                     string rl;
                     while ((rl = rr.ReadLine()) != null)

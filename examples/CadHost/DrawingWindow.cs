@@ -59,7 +59,12 @@ sealed class DrawingWindow : Form
         var rows = new List<ListViewItem>();
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
-            foreach (ObjectId id in (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead))
+            // Only the handles are compared on each idle; the rows are built when they changed.
+            var ids = ((BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead)).ToList();
+            string shown = string.Join(" ", ids.Select(id => id.Handle.ToString()));
+            if (shown == _shown) return;
+            _shown = shown;
+            foreach (ObjectId id in ids)
             {
                 var ent = (Entity)tr.GetObject(id, OpenMode.ForRead);
                 var ext = ent.GeometricExtents;
@@ -68,9 +73,6 @@ sealed class DrawingWindow : Form
                 rows.Add(new ListViewItem(new[] { id.Handle.ToString(), ent.GetType().Name, text }) { Tag = id });
             }
         }
-        string shown = string.Join(" ", rows.Select(r => r.Text));
-        if (shown == _shown) return;
-        _shown = shown;
         _list.BeginUpdate();
         _list.Items.Clear();
         _list.Items.AddRange(rows.ToArray());

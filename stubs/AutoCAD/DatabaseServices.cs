@@ -144,6 +144,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Filename = Path.GetFullPath(fileName);
         }
 
+        // Text width is estimated from the characters: a CJK character is as wide as the text is high.
+        internal static double TextWidth(string text, double height) { return text.Sum(c => c >= 0x2E80 ? height : height * 0.7); }
+
         internal static string Num(double d) { return d.ToString("R", CultureInfo.InvariantCulture); }
         internal static double Num(string s) { return double.Parse(s, CultureInfo.InvariantCulture); }
     }
@@ -209,12 +212,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get; set; } = 2.5;
         public string TextString { get; set; } = "";
 
-        // Width is estimated from the characters: a CJK character is as wide as the text is high.
         public override Extents3d GeometricExtents
         {
             get
             {
-                double w = TextString.Sum(c => c >= 0x2E80 ? Height : Height * 0.7);
+                double w = Database.TextWidth(TextString, Height);
                 return new Extents3d(Position, new Point3d(Position.X + w, Position.Y + Height, Position.Z));
             }
         }
@@ -286,7 +288,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get
             {
                 var lines = Contents.Split(new[] { "\\P" }, StringSplitOptions.None);
-                double w = lines.Max(l => l.Sum(c => c >= 0x2E80 ? TextHeight : TextHeight * 0.7));
+                double w = lines.Max(l => Database.TextWidth(l, TextHeight));
                 double h = TextHeight * (1.5 * lines.Length - 0.5);
                 return new Extents3d(new Point3d(Location.X, Location.Y - h, Location.Z), new Point3d(Location.X + w, Location.Y, Location.Z));
             }
