@@ -9,6 +9,12 @@ namespace Smart.CustomComponents.DockWindows
     /// </summary>
     public class DockSurface : Control
     {
+        // 设计器从别处加载本库时，先挂上依赖解析，再用到 DockPanelSuite 的类型。
+        static DockSurface()
+        {
+            RuntimeDependencyResolver.EnsureRegistered();
+        }
+
         private readonly DockWindowItemCollection _dockWindows = new DockWindowItemCollection();
 
         /// <summary>
