@@ -35,10 +35,10 @@ namespace MyApp
                     // table that lacks it.
                     EnsureColumns(conn, TuhaoTableName, new[] { "文本Handle" });
                     // A row matches either by its own text handle, or by drawing number when that
-                    // row has no text handle recorded. LIMIT 1 has no ORDER BY, so if both kinds
-                    // of row exist SQLite does not specify which one comes back.
+                    // row has no text handle recorded. If both kinds of row exist, the ORDER BY
+                    // puts the exact text handle match first.
                     using (var cmd = new SQLiteCommand("SELECT 框Handle FROM " + TuhaoTableName +
-                        " WHERE 文本Handle=@th OR (图号=@t AND (文本Handle IS NULL OR 文本Handle='')) LIMIT 1;", conn))
+                        " WHERE 文本Handle=@th OR (图号=@t AND (文本Handle IS NULL OR 文本Handle='')) ORDER BY 文本Handle=@th DESC LIMIT 1;", conn))
                     {
                         cmd.Parameters.AddWithValue("@th", textHandle);
                         cmd.Parameters.AddWithValue("@t", tuhao);
@@ -102,7 +102,7 @@ namespace MyApp
                     EnsureColumns(conn, "\"" + quoteTableName.Replace("\"", "\"\"") + "\"", new[] { "文本Handle" });
                     // This follows the same handle-or-unhandled-row rule as the drawing lookup,
                     // here keyed on 箱号.
-                    using (var cmd = new SQLiteCommand("SELECT 框Handle FROM \"" + quoteTableName.Replace("\"", "\"\"") + "\" WHERE 文本Handle=@th OR (箱号=@x AND (文本Handle IS NULL OR 文本Handle='')) LIMIT 1;", conn))
+                    using (var cmd = new SQLiteCommand("SELECT 框Handle FROM \"" + quoteTableName.Replace("\"", "\"\"") + "\" WHERE 文本Handle=@th OR (箱号=@x AND (文本Handle IS NULL OR 文本Handle='')) ORDER BY 文本Handle=@th DESC LIMIT 1;", conn))
                     {
                         cmd.Parameters.AddWithValue("@th", textHandle);
                         cmd.Parameters.AddWithValue("@x", xianghao);
@@ -307,6 +307,7 @@ namespace MyApp
                 _prefixRules   = rules;       // L0 同义词表
                 _specLibCsvPath = foundPath;  // 【v16 缓存】记路径
                 _specLibCsvTime = foundTime;  // 【v16 缓存】记 mtime
+                lock (_specMatchCacheLock) _specMatchCache.Clear();
                 WriteDebugLog($"[用户库匹配] 加载CSV: {foundPath} 条数={list.Count} 前缀规则={rules.Count}");
             }
             catch (Exception ex)
@@ -654,6 +655,9 @@ namespace MyApp
         {
             if (string.IsNullOrWhiteSpace(spec)) return null;
             string cached;
+            // The library is checked first: a changed CSV reloads and clears the cache, so cached
+            // names and nulls do not outlive the file they came from.
+            EnsureUserLibCsvLoaded();
             // The lock is not held while matching runs. Two threads may compute the same spec, and
             // the later write stores an equal result.
             lock (_specMatchCacheLock)
@@ -664,7 +668,8 @@ namespace MyApp
             lock (_specMatchCacheLock)
             {
                 // Null results are cached as well, so an unmatched spec is not re-matched until
-                // the cache is cleared. Clearing is wholesale once the cache passes 20000 entries.
+                // the cache is cleared. Clearing is wholesale once the cache passes 20000 entries
+                // or the library CSV is reloaded.
                 if (_specMatchCache.Count > 20000) _specMatchCache.Clear();
                 _specMatchCache[spec] = result;
             }

@@ -269,6 +269,7 @@ namespace MyApp
                 string tempDir = Path.Combine(Path.GetTempPath(),
                     "cadcj_导出_" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(tempDir);
+                bool zipSent = false;
 
                 try
                 {
@@ -329,6 +330,7 @@ namespace MyApp
                         // The temp zip is not deleted on this path, because the main program reads
                         // it after this handler has returned.
                         System.Diagnostics.Process.Start(psi);
+                        zipSent = true;
                         MessageBox.Show(this,
                             "已发送到主窗口!\n\n项目:" + projectName + " (" + projectId + ")\n"
                             + "主窗口将自动导入并打开该项目。",
@@ -345,8 +347,8 @@ namespace MyApp
                             dlg.RestoreDirectory = true;
                             if (!string.IsNullOrEmpty(initialDir))
                                 dlg.InitialDirectory = initialDir;
-                            // On cancel the temp zip is left in the temp folder; only tempDir is
-                            // removed by the finally block.
+                            // On cancel, as after the copy, the finally block removes the temp zip
+                            // together with tempDir.
                             if (dlg.ShowDialog(this) != System.Windows.Forms.DialogResult.OK)
                                 return;
                             string chosenPath = dlg.FileName;
@@ -364,6 +366,7 @@ namespace MyApp
                     // Cleanup errors are swallowed so a locked temp file never hides the outcome
                     // of the export itself.
                     try { Directory.Delete(tempDir, true); } catch { }
+                    if (!zipSent) try { File.Delete(tempZipPath); } catch { }
                 }
             }
             catch (Exception ex)

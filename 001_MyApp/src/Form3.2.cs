@@ -219,8 +219,8 @@ namespace MyApp
                         var xt = GetXianghaoTableByIndex(_currentProjectId, willDelTuhao);
                         if (!string.IsNullOrEmpty(xt)) RenumberTable(_currentProjectId, "\"" + xt + "\"");
                     }
-                    // A failed recalculation is ignored, so grid reloads and the cascade still run
-                    // after the rows are already deleted.
+                    // RecalcAllFromDatabase shows its own failure to the user; the grid reloads and
+                    // the cascade still run after the rows are already deleted.
                     try
                     {
                         RecalcAllFromDatabase(_currentProjectId);

@@ -214,7 +214,7 @@ namespace MyApp
 
             // The name comes from the index before this table and its index row are written. Two
             // callers running at once could therefore be handed the same name, and the second
-            // CREATE TABLE would fail silently in the empty catch.
+            // CREATE TABLE would fail; the error goes on to the caller.
             string realTableName = GetNextTableId(projectId, "箱号");
             try
             {
@@ -234,11 +234,12 @@ namespace MyApp
 
                 // The index row is written only after CREATE TABLE succeeds, because an exception
                 // skips this call. If the insert itself fails, the table exists without an index
-                // row, and a later call creates a fresh table under the next number.
+                // row, and the error goes on to the caller.
                 AddTableIndex(projectId, "箱号", tuhao, "", realTableName);
             }
-            catch
+            catch (System.Exception ex)
             {
+                throw new InvalidOperationException("箱号表创建失败: " + ex.Message, ex);
             }
         }
 
@@ -361,8 +362,9 @@ namespace MyApp
 
                 AddTableIndex(projectId, "元件", tuhao, xianghao, realTableName);
             }
-            catch
+            catch (System.Exception ex)
             {
+                throw new InvalidOperationException("元件表创建失败: " + ex.Message, ex);
             }
         }
 
@@ -434,8 +436,9 @@ namespace MyApp
                     }
                 }
             }
-            catch
+            catch (System.Exception ex)
             {
+                throw new InvalidOperationException("表索引写入失败: " + ex.Message, ex);
             }
         }
 

@@ -93,7 +93,7 @@ namespace MyApp
                     if (!first) sb.Append(",\n");
                     // Values are written as strings even when they came from non-string JSON,
                     // because LoadDsCache stores everything through ToString.
-                    sb.Append("  \"" + de.Key.ToString().Replace("\"", "\\\"") + "\": \"" + de.Value.ToString().Replace("\"", "\\\"") + "\"");
+                    sb.Append("  \"" + de.Key.ToString().Replace("\\", "\\\\").Replace("\"", "\\\"") + "\": \"" + de.Value.ToString().Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
                     first = false;
                 }
                 sb.Append("\n}");
@@ -587,7 +587,7 @@ namespace MyApp
             btnCancel.Click += delegate { form.Close(); };
 
             form.Controls.AddRange(new Control[] { lblKey, txtKey, chkShow, lblModel, cboModel, chkEnable, lblTip, btnClearCache, btnOk, btnCancel });
-            form.ShowDialog(this);
+            using (form) form.ShowDialog(this);
         }
 
         /// <summary>

@@ -428,9 +428,10 @@ namespace MyApp
                                         danTaiChengBen, chengBenJia, danTaiBaoChu, baoChuJia,
                                         liRun, liRunLv, maoLiLv);
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
                                     // 单个箱号读库失败时跳过，不影响其他箱号
+                                    MessageBox.Show(this, "图号 " + th.Tuhao + " 箱号 " + xh.Xianghao + " 重算失败,其成本和报价未计入:\n" + ex.Message, "重算", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                 }
                             }
 
@@ -452,9 +453,10 @@ namespace MyApp
                             UpdateTuhaoCalc(conn, th.RowId,
                                 boxSum, baoChuZongJia, xiangGuiShuLiang, chengBenZongJia, maoLi, tuMaoLiLv);
                         }
-                        catch
+                        catch (Exception ex)
                         {
                             // 单个图号读库失败时跳过，不影响其他图号
+                            MessageBox.Show(this, "图号 " + th.Tuhao + " 重算失败,未计入项目总价:\n" + ex.Message, "重算", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
                     }
 
@@ -468,9 +470,9 @@ namespace MyApp
                     UpdateProjectQuoteTotalsById(projectId, projectBoxSum, projectCbSum, projectBcSum, projectMaoLi, projectMaoLiLv);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // 读库整体失败时静默处理
+                MessageBox.Show(this, "重算失败:\n" + ex.Message, "重算", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
 
@@ -567,8 +569,9 @@ WHERE 项目编号 = @id;";
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(this, "项目总价写入失败:\n" + ex.Message, "重算", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
 

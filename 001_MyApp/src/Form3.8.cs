@@ -404,7 +404,11 @@ namespace MyApp
                             SaveTableToDatabase(kv.Value, _currentProjectId, "\"" + kv.Value.TableName + "\"", null, null, true);
                     }
                 }
-                catch { /* 保存失败也继续切换，避免锁死 */ }
+                catch (Exception ex)
+                {
+                    /* 保存失败也继续切换，避免锁死 */
+                    MessageBox.Show(this, "保存当前项目失败,部分修改未保存:\n" + ex.Message, "切换项目", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                }
 
                 // The caches are cleared even if saving failed, so tables from the old project
                 // cannot be written into the new project's database.

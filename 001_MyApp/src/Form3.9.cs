@@ -158,6 +158,7 @@ namespace MyApp
             // count. Deleted drawings therefore do not cause a name to be reused.
             string newTuhao = "新图号" + GetNextSeqNumber(TuhaoTableName, "图号", _currentProjectId);
             int selectedIndex = GetSelectedRowIndex(advancedDataGridView9);
+            bool inserted = false;
             try
             {
                 _isReloading = true;
@@ -165,6 +166,7 @@ namespace MyApp
                 // bound tables and would drop them.
                 SaveAllQuoteTablesIfDirty(preserveSelection: false);
                 InsertTuhao(_currentProjectId, newTuhao, "", "");
+                inserted = true;
                 // Both child caches are cleared in full, because the drawing list changed and
                 // cached box or component entries keyed by drawing may no longer line up.
                 _xianghaoCache.Clear(); _yuanjianCache.Clear();
@@ -179,12 +181,15 @@ namespace MyApp
             }
             finally
             {
-                // The selection moves to the new drawing even if creation failed, so the box grid
-                // is then reloaded for a name that may not exist.
-                _currentTuhao = newTuhao;
-                SelectRowByValue(advancedDataGridView9, "图号", newTuhao);
+                // The selection moves to the new drawing only once its row is inserted; a failed
+                // insert leaves the current drawing and its boxes as they were.
+                if (inserted)
+                {
+                    _currentTuhao = newTuhao;
+                    SelectRowByValue(advancedDataGridView9, "图号", newTuhao);
+                }
                 _isReloading = false;
-                ReloadXianghaoByTuhao(_currentProjectId, newTuhao);
+                ReloadXianghaoByTuhao(_currentProjectId, _currentTuhao);
             }
         }
 
@@ -633,8 +638,8 @@ namespace MyApp
                     dataRows[i].Delete();
                 }
 
-                // If no component table is found, nothing is saved, yet the frames are still
-                // erased below.
+                // If no component table is found, nothing is saved, and the error below stops the
+                // frames from being erased and the drawing from being saved.
                 string preserveYuanjianTbl = GetYuanjianTableByIndex(_currentProjectId, _currentTuhao, _currentXianghao);
                 if (!string.IsNullOrEmpty(preserveYuanjianTbl))
                 {
@@ -642,6 +647,7 @@ namespace MyApp
                     _yuanjianTable.AcceptChanges();
                     RenumberTable(_currentProjectId, "\"" + preserveYuanjianTbl + "\"");
                 }
+                else throw new InvalidOperationException("未找到当前箱号的元件表,合并结果未保存。");
 
                 foreach (var h in handlesToDelete)
                     DeleteFrameByHandle(h);

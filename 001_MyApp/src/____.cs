@@ -146,8 +146,9 @@ namespace MyApp
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(this, "读取已有项目编号失败,生成的项目编号可能与已有项目重复:\n" + ex.Message, "新建项目", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return 1;
             }
         }
