@@ -56,6 +56,8 @@ namespace Smart.CustomComponents
         private Pen? _esBorderPen;
         private SolidBrush? _esRowHeadBrush;
         private Pen? _esGrayPen;
+        // Hook 前的选中色(单元格/列头/行头 各 Back、Fore),Unhook 时恢复
+        private Color[]? _esSavedSelColors;
 
         // 选区缓存(dirty-flag;SelectionChanged 时置脏,
         // 下一次 CellPainting 触发时重建)—— 避免每单元格扫描 SelectedCells 的 O(n·m) 复杂度
@@ -108,6 +110,9 @@ namespace Smart.CustomComponents
             {
                 // Setting the selection colours equal to the normal colours hides the grid's own
                 // selection highlight. All visible highlighting then comes from CellPainting.
+                _esSavedSelColors = new[] { DefaultCellStyle.SelectionBackColor, DefaultCellStyle.SelectionForeColor,
+                    ColumnHeadersDefaultCellStyle.SelectionBackColor, ColumnHeadersDefaultCellStyle.SelectionForeColor,
+                    RowHeadersDefaultCellStyle.SelectionBackColor, RowHeadersDefaultCellStyle.SelectionForeColor };
                 DefaultCellStyle.SelectionBackColor = DefaultCellStyle.BackColor;
                 DefaultCellStyle.SelectionForeColor = DefaultCellStyle.ForeColor;
                 ColumnHeadersDefaultCellStyle.SelectionBackColor = ColumnHeadersDefaultCellStyle.BackColor;
@@ -137,6 +142,14 @@ namespace Smart.CustomComponents
             RowHeaderMouseClick -= ExcelStyle_RowHeaderMouseClick;
 
             FreeExcelStyleGdi();
+            // 恢复 Hook 前记下的选中色
+            var c = _esSavedSelColors;
+            if (c != null)
+            {
+                DefaultCellStyle.SelectionBackColor = c[0]; DefaultCellStyle.SelectionForeColor = c[1];
+                ColumnHeadersDefaultCellStyle.SelectionBackColor = c[2]; ColumnHeadersDefaultCellStyle.SelectionForeColor = c[3];
+                RowHeadersDefaultCellStyle.SelectionBackColor = c[4]; RowHeadersDefaultCellStyle.SelectionForeColor = c[5];
+            }
             // Marking the cache dirty forces a fresh scan of the selection the next time the style
             // is hooked.
             _esDirty = true;
@@ -453,7 +466,7 @@ namespace Smart.CustomComponents
             set => _sqliteDatabasePath = value ?? "";
         }
 
-        /// <summary>表名或 SELECT 语句。若不包含 SELECT 且不含空格则自动展开为 SELECT * FROM 表名。</summary>
+        /// <summary>表名或 SELECT 语句。若不以 SELECT 开头则作为表名自动展开为 SELECT * FROM 表名。</summary>
         [Category("数据")]
         [DisplayName("SQLite查询")]
         [Description("表名或 SELECT 语句。例:Users 或 SELECT * FROM Users WHERE age>18")]
@@ -534,8 +547,8 @@ namespace Smart.CustomComponents
                 // 弹出建表对话框：让用户选/输入数据库路径与表名，再决定是否覆盖
                 string initialPath = grid._sqliteDatabasePath;
                 if (string.IsNullOrWhiteSpace(initialPath)) initialPath = "data.db";
-                // The current query text is offered as the table name exactly as it stands.
-                string initialTable = string.IsNullOrWhiteSpace(grid._sqliteQuery) ? "Table1" : grid._sqliteQuery;
+                // A bare table name is offered as it stands; a SELECT statement offers Table1.
+                string initialTable = string.IsNullOrWhiteSpace(grid._sqliteQuery) || IsSelectQuery(grid._sqliteQuery) ? "Table1" : grid._sqliteQuery;
 
                 // The preview is always built without the DROP line, whatever the dialog later
                 // returns.
@@ -653,10 +666,10 @@ namespace Smart.CustomComponents
                 }
 
                 string sql = _sqliteQuery.Trim();
-                // 如果只给了表名(不含 SELECT),自动展开为 SELECT *
-                if (!sql.ToLowerInvariant().Contains("select") && !sql.ToLowerInvariant().Contains(" "))
+                // 如果只给了表名(不以 SELECT 开头),自动展开为 SELECT * FROM "表名"
+                if (!IsSelectQuery(sql))
                 {
-                    sql = "SELECT * FROM " + sql;
+                    sql = "SELECT * FROM " + QuoteSqlIdentifier(sql);
                 }
 
                 string connStr = "Data Source=" + dbFile + ";Version=3;";
@@ -823,7 +836,7 @@ namespace Smart.CustomComponents
                 if (numericHint)
                 {
                     // Examples: "N0" and "D5" give INTEGER, "N2" and "0.00" give REAL, and "C"
-                    // alone falls through to INTEGER. "#,##0" has no letter prefix and no '.', so
+                    // alone gives REAL. "#,##0" has no letter prefix and no '.', so
                     // it goes on to the cell scan.
                     bool isInteger = f.Equals("N0", StringComparison.OrdinalIgnoreCase)
                         || f.Equals("F0", StringComparison.OrdinalIgnoreCase)
@@ -833,7 +846,7 @@ namespace Smart.CustomComponents
                         || ch0 == 'D'; // D 格式(十进制整数)
                     if (isInteger) return "INTEGER";
                     if (f.IndexOf('.') >= 0) return "REAL";
-                    if ((ch0 == 'N' || ch0 == 'F' || ch0 == 'C' || ch0 == 'P' || ch0 == 'E') && f.Length >= 2 && f[1] >= '1' && f[1] <= '9')
+                    if ((ch0 == 'N' || ch0 == 'F' || ch0 == 'C' || ch0 == 'P' || ch0 == 'E') && (f.Length == 1 || f[1] >= '1' && f[1] <= '9'))
                         return "REAL";
                     if (ch0 == 'N' || ch0 == 'F' || ch0 == 'C' || ch0 == 'P' || ch0 == 'E') return "INTEGER";
                     // 其他:交给格内扫描
@@ -893,6 +906,12 @@ namespace Smart.CustomComponents
             if (name == null) return "\"\"";
             // Embedded double quotes are doubled. Example: my"tab becomes "my""tab".
             return "\"" + name.Replace("\"", "\"\"") + "\"";
+        }
+
+        /// <summary>SqliteQuery 以 SELECT 一词开头即为查询语句,否则为表名。</summary>
+        private static bool IsSelectQuery(string query)
+        {
+            return System.Text.RegularExpressions.Regex.IsMatch(query.Trim(), @"^select\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         }
 
         // ------------------------------------------------------------------

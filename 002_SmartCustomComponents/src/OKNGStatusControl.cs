@@ -61,11 +61,11 @@ namespace Smart.CustomComponents
             // The painted word depends only on IsOK, so the Text value set in InitLayout is never
             // drawn.
             string text = _isOK ? "OK" : "NG";
-            StringFormat sf = new StringFormat
+            using (StringFormat sf = new StringFormat
             {
                 Alignment = StringAlignment.Center,
                 LineAlignment = StringAlignment.Center
-            };
+            })
             using (SolidBrush brush = new SolidBrush(ForeColor))
             {
                 e.Graphics.DrawString(text, Font, brush, ClientRectangle, sf);

@@ -449,14 +449,14 @@ namespace Smart.CustomComponents
                 return;
             using (SolidBrush brush = new SolidBrush(ForeColor))
             {
-                StringFormat sf = new StringFormat
+                using (StringFormat sf = new StringFormat
                 {
                     LineAlignment = StringAlignment.Center,
                     Alignment = StringAlignment.Near,
                     FormatFlags = StringFormatFlags.NoWrap,
                     Trimming = StringTrimming.EllipsisCharacter
-                };
-                g.DrawString(text, Font, brush, rect, sf);
+                })
+                    g.DrawString(text, Font, brush, rect, sf);
             }
         }
 
@@ -797,14 +797,14 @@ namespace Smart.CustomComponents
                     e.Graphics.FillRectangle(b, e.Bounds);
                 using (SolidBrush brush = new SolidBrush(textColor))
                 {
-                    StringFormat sf = new StringFormat
+                    using (StringFormat sf = new StringFormat
                     {
                         LineAlignment = StringAlignment.Center,
                         FormatFlags = StringFormatFlags.NoWrap,
                         Trimming = StringTrimming.EllipsisCharacter
-                    };
-                    e.Graphics.DrawString(_listBox.Items[e.Index]?.ToString() ?? "", _listBox.Font, brush,
-                        new Rectangle(e.Bounds.X + 6, e.Bounds.Y, e.Bounds.Width - 8, e.Bounds.Height), sf);
+                    })
+                        e.Graphics.DrawString(_listBox.Items[e.Index]?.ToString() ?? "", _listBox.Font, brush,
+                            new Rectangle(e.Bounds.X + 6, e.Bounds.Y, e.Bounds.Width - 8, e.Bounds.Height), sf);
                 }
                 e.DrawFocusRectangle();
             }

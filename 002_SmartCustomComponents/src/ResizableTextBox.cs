@@ -124,6 +124,7 @@ namespace Smart.CustomComponents
             // SuppressKeyPress in a handler on this control also affects the inner box.
             _innerEdit.KeyPress += (s, e) => this.OnKeyPress(e);
             _innerEdit.KeyUp += (s, e) => this.OnKeyUp(e);
+            _innerEdit.MouseLeave += (s, e) => { _isHover = ClientRectangle.Contains(PointToClient(Cursor.Position)); Refresh(); };
 
             Controls.Add(_innerEdit);
         }
@@ -436,7 +437,8 @@ namespace Smart.CustomComponents
         protected override void OnMouseLeave(EventArgs e)
         {
             base.OnMouseLeave(e);
-            _isHover = false;
+            // Moving onto the inner box also leaves this control; the pointer is still over it.
+            _isHover = ClientRectangle.Contains(PointToClient(Cursor.Position));
             Refresh();
         }
 

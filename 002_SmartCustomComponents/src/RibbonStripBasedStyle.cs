@@ -11,7 +11,7 @@ namespace Smart.CustomComponents
         /// Any add, remove or item change inside Groups is reported as a "Groups" property change,
         /// so listeners only need to watch PropertyChanged.
         /// </summary>
-        public RibbonTab() { _groups = new BindingList<RibbonGroup>(); _groups.ListChanged += (s, e) => OnPropertyChanged("Groups"); }
+        public RibbonTab() { _groups = new BindingList<RibbonGroup>(); _groups.ListChanged += OnGroupsListChanged; }
 
         [DisplayName("选项卡名称")]
         [Category("功能区")]
@@ -38,9 +38,8 @@ namespace Smart.CustomComponents
         public BindingList<RibbonGroup> Groups
         {
             get { return _groups; }
-            // Assigning a new list does not attach the ListChanged forwarding that the constructor
-            // set up, so later edits to the replacement list raise no "Groups" notification.
-            set { if (value == null) value = new BindingList<RibbonGroup>(); _groups = value; OnGroupsChanged(); OnPropertyChanged("Groups"); }
+            // The ListChanged forwarding moves from the old list to the new one.
+            set { if (value == null) value = new BindingList<RibbonGroup>(); _groups.ListChanged -= OnGroupsListChanged; _groups = value; _groups.ListChanged += OnGroupsListChanged; OnGroupsChanged(); OnPropertyChanged("Groups"); }
         }
 
         [Browsable(false)]
@@ -48,6 +47,7 @@ namespace Smart.CustomComponents
         public event PropertyChangedEventHandler PropertyChanged;
         protected virtual void OnPropertyChanged(string propertyName) { var h = PropertyChanged; if (h != null) h(this, new PropertyChangedEventArgs(propertyName)); }
         protected virtual void OnGroupsChanged() { var h = GroupsChanged; if (h != null) h(this, EventArgs.Empty); }
+        private void OnGroupsListChanged(object sender, ListChangedEventArgs e) { OnPropertyChanged("Groups"); }
 
         public override string ToString() { return string.IsNullOrEmpty(_text) ? "(未命名选项卡)" : _text; }
 
@@ -61,7 +61,7 @@ namespace Smart.CustomComponents
         /// <summary>
         /// Mirrors RibbonTab: changes to the Buttons list surface as a "Buttons" property change.
         /// </summary>
-        public RibbonGroup() { _buttons = new BindingList<RibbonButton>(); _buttons.ListChanged += (s, e) => OnPropertyChanged("Buttons"); }
+        public RibbonGroup() { _buttons = new BindingList<RibbonButton>(); _buttons.ListChanged += OnButtonsListChanged; }
 
         [DisplayName("分组名称")]
         [Category("功能区")]
@@ -86,9 +86,8 @@ namespace Smart.CustomComponents
         public BindingList<RibbonButton> Buttons
         {
             get { return _buttons; }
-            // A replaced list is not hooked to ListChanged, so only the assignment itself raises
-            // ButtonsChanged and PropertyChanged.
-            set { if (value == null) value = new BindingList<RibbonButton>(); _buttons = value; OnButtonsChanged(); OnPropertyChanged("Buttons"); }
+            // The ListChanged forwarding moves from the old list to the new one.
+            set { if (value == null) value = new BindingList<RibbonButton>(); _buttons.ListChanged -= OnButtonsListChanged; _buttons = value; _buttons.ListChanged += OnButtonsListChanged; OnButtonsChanged(); OnPropertyChanged("Buttons"); }
         }
 
         [Browsable(false)]
@@ -96,6 +95,7 @@ namespace Smart.CustomComponents
         public event PropertyChangedEventHandler PropertyChanged;
         protected virtual void OnPropertyChanged(string propertyName) { var h = PropertyChanged; if (h != null) h(this, new PropertyChangedEventArgs(propertyName)); }
         protected virtual void OnButtonsChanged() { var h = ButtonsChanged; if (h != null) h(this, EventArgs.Empty); }
+        private void OnButtonsListChanged(object sender, ListChangedEventArgs e) { OnPropertyChanged("Buttons"); }
 
         public override string ToString() { return string.IsNullOrEmpty(_text) ? "(未命名分组)" : _text; }
 

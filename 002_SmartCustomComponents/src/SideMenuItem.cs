@@ -589,9 +589,9 @@ namespace Smart.CustomComponents
                                 {
                                     // Changing and Changed notifications are sent around the edit
                                     // in place, so the designer marks the form as modified and can
-                                    // undo the change. Failures in either notification are
-                                    // ignored.
-                                    try { ccs.OnComponentChanging((System.ComponentModel.IComponent)instance, pd); } catch { }
+                                    // undo the change. A refused Changing (e.g. a failed checkout)
+                                    // cancels the edit; a failed Changed is ignored.
+                                    try { ccs.OnComponentChanging((System.ComponentModel.IComponent)instance, pd); } catch { return value; }
                                 }
                                 clearM.Invoke(col, null);
                                 // The text is split on CRLF, LF or CR. Blank lines and lines that

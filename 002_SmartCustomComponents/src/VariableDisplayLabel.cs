@@ -19,6 +19,7 @@ namespace Smart.CustomComponents
     {
         private string _bindVariable = string.Empty;
         private string _displayValue = "——";
+        private ContentAlignment _textAlign;
 
         /// <summary>
         /// 构造函数：初始化外观
@@ -76,7 +77,11 @@ namespace Smart.CustomComponents
         /// 文本对齐方式
         /// </summary>
         [Browsable(true), Category("外观"), DefaultValue(ContentAlignment.MiddleLeft)]
-        public ContentAlignment TextAlign { get; set; }
+        public ContentAlignment TextAlign
+        {
+            get { return _textAlign; }
+            set { _textAlign = value; Invalidate(); }
+        }
         #endregion
 
         #region 核心事件
@@ -105,8 +110,8 @@ namespace Smart.CustomComponents
 
             // 2. 绘制数值文字
             using (Brush textBrush = new SolidBrush(ForeColor))
+            using (StringFormat stringFormat = new StringFormat())
             {
-                StringFormat stringFormat = new StringFormat();
                 // Only MiddleCenter and MiddleRight are handled. Every other alignment, including
                 // the top and bottom ones, is drawn as middle-left.
                 switch (TextAlign)

@@ -16,11 +16,11 @@ namespace Smart.CustomComponents
         private IWindowsFormsEditorService _editorService;
 
         /// <summary>
-        /// 设置编辑器样式（模式窗口）
+        /// 设置编辑器样式（下拉）
         /// </summary>
         public override UITypeEditorEditStyle GetEditStyle(ITypeDescriptorContext context)
         {
-            return UITypeEditorEditStyle.Modal;
+            return UITypeEditorEditStyle.DropDown;
         }
 
         /// <summary>

@@ -74,6 +74,9 @@ namespace Smart.CustomComponents.DockWindows
             set { _persistString = value; _persistStringDirty = true; }
         }
 
+        /// <summary>The key as set explicitly, or "" while it follows ClassName; this is what is saved.</summary>
+        internal string ExplicitPersistString { get { return _persistStringDirty ? _persistString ?? "" : ""; } }
+
         [Category("布局")]
         [Description("窗口停靠的位置")]
         [DefaultValue(DockState.DockLeft)]

@@ -25,7 +25,7 @@ namespace Smart.CustomComponents.DockWindows
                 list.Select(i => new XElement("Item",
                     new XElement("ClassName", i.ClassName ?? ""),
                     new XElement("Title", i.Title ?? ""),
-                    new XElement("PersistString", i.PersistString ?? ""),
+                    new XElement("PersistString", i.ExplicitPersistString),
                     new XElement("DockState", i.DockState.ToString()),
                     new XElement("DefaultWidth", i.DefaultWidth),
                     new XElement("DefaultHeight", i.DefaultHeight),
@@ -48,7 +48,7 @@ namespace Smart.CustomComponents.DockWindows
                 foreach (var el in doc.Root?.Elements("Item") ?? Enumerable.Empty<XElement>())
                 {
                     // ClassName is assigned before PersistString so the stored key marks the value
-                    // as explicit and is not overwritten by the class name.
+                    // as explicit and is not overwritten by the class name; an empty key follows it.
                     var item = new DockWindowItem
                     {
                         ClassName = (string)el.Element("ClassName") ?? "",
