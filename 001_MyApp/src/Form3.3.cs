@@ -362,9 +362,8 @@ namespace MyApp
 
                 AddTableIndex(projectId, "元件", tuhao, xianghao, realTableName);
             }
-            catch (System.Exception ex)
+            catch
             {
-                throw new InvalidOperationException("元件表创建失败: " + ex.Message, ex);
             }
         }
 
