@@ -817,9 +817,11 @@ namespace Smart.CustomComponents
             {
                 string f = columnFormatHint.Trim();
                 // 数字格式(N/D/F/C/P/E 开头或含数字占位符) → 数值类型
+                // 日期格式不算:短日期 "d",或含 d/M/y 而不是"字母+精度"的格式(如 "dd/MM/yyyy"、"dd.MM.yyyy")
                 char ch0 = char.ToUpperInvariant(f[0]);
-                bool numericHint = ch0 == 'N' || ch0 == 'D' || ch0 == 'F' || ch0 == 'C' || ch0 == 'P' || ch0 == 'E'
-                    || f.IndexOfAny(new char[] { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9', '.', '#', ',' }) >= 0;
+                bool dateHint = f == "d" || (f.IndexOfAny(new char[] { 'd', 'M', 'y' }) >= 0 && f.Substring(1).Trim("0123456789".ToCharArray()).Length > 0);
+                bool numericHint = !dateHint && (ch0 == 'N' || ch0 == 'D' || ch0 == 'F' || ch0 == 'C' || ch0 == 'P' || ch0 == 'E'
+                    || f.IndexOfAny(new char[] { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9', '.', '#', ',' }) >= 0);
                 if (numericHint)
                 {
                     // Examples: "N0" and "D5" give INTEGER, "N2" and "0.00" give REAL, and "C"
@@ -848,7 +850,9 @@ namespace Smart.CustomComponents
             bool allDouble = true;
             foreach (object? v in cellValues)
             {
-                string s = v == null ? "" : v.ToString()!.Trim();
+                // Values are formatted invariantly to match the parse below; in a comma culture 1.5
+                // would otherwise read "1,5" and pass as the integer 15.
+                string s = v == null ? "" : Convert.ToString(v, CultureInfo.InvariantCulture)!.Trim();
                 // Empty and null cells are ignored. A column made up only of them becomes TEXT.
                 if (s.Length == 0) continue;
                 hasAny = true;

@@ -571,12 +571,17 @@ namespace Smart.CustomComponents
             _dropDownOpen = true;
             Point screenPos = PointToScreen(Point.Empty);
             Point dropDownPos = new Point(screenPos.X, screenPos.Y + Height);
-            int dropWidth = Width;
+            // A DropDownWidth above 0 replaces the control's width.
+            int dropWidth = _dropDownWidth > 0 ? _dropDownWidth : Width;
             // Each row is at least 22 pixels tall. For example, 8 visible rows of 25 pixels give 8
             // * 25 + 2 = 202 pixels including the border.
             int itemH = Math.Max(22, FontHeight + 8);
             int maxItems = Math.Min(_maxDropDownItems, _items.Count);
             int dropHeight = itemH * maxItems + 2;
+            // A DropDownHeight above 0 replaces the row count; with IntegralHeight on it is cut
+            // down to whole rows (at least one).
+            if (_dropDownHeight > 0)
+                dropHeight = _integralHeight ? Math.Max(1, (_dropDownHeight - 2) / itemH) * itemH + 2 : _dropDownHeight;
             Rectangle screenRect = Screen.GetWorkingArea(dropDownPos);
             // The list moves above the control only when it fits there. Otherwise it stays below
             // and may be cut off at the bottom of the working area.
@@ -662,9 +667,13 @@ namespace Smart.CustomComponents
 
             protected override void RemoveItem(int index)
             {
+                int selected = _owner._selectedIndex;
                 base.RemoveItem(index);
-                // Only an index past the new end is pulled back. Removing the last remaining item
-                // leaves -1.
+                // Removing an item before the selection keeps the same item selected. Removing the
+                // selected item clears the selection through SelectedIndex, which clears Text and
+                // raises the selection events.
+                if (index < selected) _owner._selectedIndex--;
+                else if (index == selected) _owner.SelectedIndex = -1;
                 FixSelection();
             }
 

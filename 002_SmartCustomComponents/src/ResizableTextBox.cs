@@ -39,6 +39,12 @@ namespace Smart.CustomComponents
         private Color _hoverBorderColor = Color.FromArgb(64, 158, 255);
         private Color _focusBorderColor = Color.FromArgb(64, 158, 255);
         private bool _flat = false;
+        // Values of the pass-through properties, kept while there is no inner box (at design time)
+        private int _maxLength = 32767;
+        private bool _readOnly = false;
+        private CharacterCasing _characterCasing = CharacterCasing.Normal;
+        private char _passwordChar = '\0';
+        private HorizontalAlignment _textAlign = HorizontalAlignment.Left;
 
         // ================= 构造函数 =================
         public ResizableTextBox()
@@ -109,8 +115,14 @@ namespace Smart.CustomComponents
                 ForeColor = this.ForeColor,
                 BackColor = this.BackColor,
                 Text = "",
-                Multiline = false
+                Multiline = false,
+                MaxLength = _maxLength,
+                ReadOnly = _readOnly,
+                CharacterCasing = _characterCasing,
+                PasswordChar = _passwordChar,
+                TextAlign = _textAlign
             };
+            if (_readOnly) _innerEdit.BackColor = SystemColors.Control;
 
             // Every route into the inner box goes through these handlers, so text, focus and key
             // events seen by callers of this control come from the inner box.
@@ -221,12 +233,12 @@ namespace Smart.CustomComponents
         [Description("用户可在文本框中输入的最大字符数")]
         public int MaxLength
         {
-            // Each pass-through property returns the TextBox default while there is no inner box,
-            // and its setter discards the value, so designer-set values apply only when the box
-            // already exists.
-            get => _innerEdit?.MaxLength ?? 32767;
+            // Each pass-through property keeps its value in a field while there is no inner box,
+            // so a designer-set value is shown and serialized, and a box created later takes it.
+            get => _innerEdit?.MaxLength ?? _maxLength;
             set
             {
+                _maxLength = value;
                 if (_innerEdit != null) _innerEdit.MaxLength = value;
             }
         }
@@ -236,9 +248,10 @@ namespace Smart.CustomComponents
         [Description("是否只读(只读时不可编辑,但仍可聚焦选中文本)")]
         public bool ReadOnly
         {
-            get => _innerEdit?.ReadOnly ?? false;
+            get => _innerEdit?.ReadOnly ?? _readOnly;
             set
             {
+                _readOnly = value;
                 if (_innerEdit != null)
                 {
                     _innerEdit.ReadOnly = value;
@@ -253,9 +266,10 @@ namespace Smart.CustomComponents
         [Description("字符大小写转换:Normal=不转换 / Upper=全大写 / Lower=全小写")]
         public CharacterCasing CharacterCasing
         {
-            get => _innerEdit?.CharacterCasing ?? CharacterCasing.Normal;
+            get => _innerEdit?.CharacterCasing ?? _characterCasing;
             set
             {
+                _characterCasing = value;
                 if (_innerEdit != null) _innerEdit.CharacterCasing = value;
             }
         }
@@ -265,9 +279,10 @@ namespace Smart.CustomComponents
         [Description("密码遮罩字符。设为非 \\0 则输入内容显示为该字符(如 '*')")]
         public char PasswordChar
         {
-            get => _innerEdit?.PasswordChar ?? '\0';
+            get => _innerEdit?.PasswordChar ?? _passwordChar;
             set
             {
+                _passwordChar = value;
                 if (_innerEdit != null) _innerEdit.PasswordChar = value;
             }
         }
@@ -277,9 +292,10 @@ namespace Smart.CustomComponents
         [Description("文本水平对齐方式")]
         public HorizontalAlignment TextAlign
         {
-            get => _innerEdit?.TextAlign ?? HorizontalAlignment.Left;
+            get => _innerEdit?.TextAlign ?? _textAlign;
             set
             {
+                _textAlign = value;
                 if (_innerEdit != null) _innerEdit.TextAlign = value;
             }
         }
@@ -447,6 +463,18 @@ namespace Smart.CustomComponents
             {
                 // A click on the drawn placeholder area has to reveal the hidden box before it can
                 // take focus; its GotFocus handler then keeps it visible.
+                if (!_innerEdit.Visible) _innerEdit.Visible = true;
+                _innerEdit.Focus();
+            }
+        }
+
+        protected override void OnEnter(EventArgs e)
+        {
+            base.OnEnter(e);
+            // Tabbing onto the control gives focus to this outer control, which takes no text: the
+            // inner box is revealed and focused as on a click, so typed keys reach it.
+            if (!this.DesignMode && _innerEdit != null)
+            {
                 if (!_innerEdit.Visible) _innerEdit.Visible = true;
                 _innerEdit.Focus();
             }

@@ -151,11 +151,13 @@ namespace Smart.CustomComponents
             {
                 // The file is copied into a MemoryStream first so the file handle closes when the
                 // using block ends. The image is created from that memory copy rather than the
-                // open file.
+                // open file; the copy is rewound first and stays undisposed, because GDI+ reads
+                // it for as long as the image lives.
                 using (var fs = System.IO.File.OpenRead(path))
-                using (var ms = new System.IO.MemoryStream())
                 {
+                    var ms = new System.IO.MemoryStream();
                     fs.CopyTo(ms);
+                    ms.Position = 0;
                     Image img = Image.FromStream(ms);
                     // The path is kept in Tag so the loaded image can be traced back to its source
                     // file.

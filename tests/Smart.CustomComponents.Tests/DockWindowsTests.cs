@@ -1,8 +1,10 @@
 using System;
 using System.ComponentModel;
+using System.ComponentModel.Design;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using Smart.CustomComponents.DockWindows;
 using WeifenLuo.WinFormsUI.Docking;
 using Xunit;
@@ -62,6 +64,15 @@ public class DockWindowsTests
             "<DockPanel><Contents><Content ID=\"0\" PersistString=\"X\" /></Contents><Panes>" +
             "<Pane DockState=\"Nowhere\"><Contents><Content RefID=\"0\" /></Contents></Pane>" +
             "<Pane DockState=\"DockTop\"><Contents><Content RefID=\"7\" /></Contents></Pane></Panes></DockPanel>"));
+    }
+
+    [Fact]
+    public void LayoutNumbersTheContentsOfAPaneFromZero()
+    {
+        string xml = DockLayoutXmlBuilder.Build(new[] { Item("A", DockState.DockLeft), Item("B", DockState.DockLeft) });
+
+        var pane = XDocument.Parse(xml).Root.Element("Panes").Element("Pane");
+        Assert.Equal(new[] { "0", "1" }, pane.Element("Contents").Elements("Content").Select(c => (string)c.Attribute("ID")));
     }
 
     [Fact]
@@ -141,5 +152,49 @@ public class DockWindowsTests
         Assert.Equal(new[] { "1-工具 窗口", "Output" }, surface.DockWindows.Select(i => i.PersistString));
         Assert.Equal(new[] { "W1工具窗口", "Output" }, surface.DockWindows.Select(i => i.ClassName));
         Assert.Equal(new[] { DockState.DockLeft, DockState.DockBottom }, surface.DockWindows.Select(i => i.DockState).ToArray());
+    }
+
+    /// <summary>A designer's change service that notes how many windows the surface held when Changing came.</summary>
+    private class ChangeRecorder : ITypeDescriptorContext, IComponentChangeService
+    {
+        public int CountAtChanging = -1, CountAtChanged = -1;
+        public object Instance { get; set; }
+        public IContainer Container => null;
+        public PropertyDescriptor PropertyDescriptor => null;
+        public bool OnComponentChanging() => true;
+        public void OnComponentChanged() { }
+        public object GetService(Type t) => t == typeof(IComponentChangeService) ? this : null;
+        public void OnComponentChanging(object component, MemberDescriptor member) => CountAtChanging = ((DockSurface)component).DockWindows.Count;
+        public void OnComponentChanged(object component, MemberDescriptor member, object oldValue, object newValue) => CountAtChanged = ((DockSurface)component).DockWindows.Count;
+#pragma warning disable 67
+        public event ComponentEventHandler ComponentAdded, ComponentAdding, ComponentRemoved, ComponentRemoving;
+        public event ComponentChangedEventHandler ComponentChanged;
+        public event ComponentChangingEventHandler ComponentChanging;
+        public event ComponentRenameEventHandler ComponentRename;
+#pragma warning restore 67
+    }
+
+    [Fact]
+    public void DesignerEditorRaisesChangingBeforeTheDialogAddsAWindow()
+    {
+        var surface = new DockSurface();
+        var context = new ChangeRecorder { Instance = surface };
+        // Adds one window in the modal dialog, then closes it with 确定.
+        using (var timer = new Timer { Interval = 100 })
+        {
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.OfType<DockWindowsEditorDialog>().ToList())
+                {
+                    MonoDialogs.FindButton(f, "添加").PerformClick();
+                    MonoDialogs.FindButton(f, "确定").PerformClick();
+                }
+            };
+            timer.Start();
+            new DockWindowsEditor().EditValue(context, context, surface.DockWindows);
+        }
+
+        Assert.Equal(0, context.CountAtChanging);
+        Assert.Equal(1, context.CountAtChanged);
     }
 }

@@ -1,8 +1,10 @@
 using System;
 using System.Data;
 using System.Data.SQLite;
+using System.Globalization;
 using System.Linq;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Smart.CustomComponents;
 using Smart.CustomComponents.DockWindows;
@@ -124,6 +126,27 @@ public class GridTests
             Assert.Null(grid.CreateSqliteTableFromColumns(db, "物料", false));
             Assert.NotNull(grid.CreateSqliteTableFromColumns(db, "物料", false));
             Assert.Null(grid.CreateSqliteTableFromColumns(db, "物料", true));
+        }
+    }
+
+    [Fact]
+    public void TableSqlTypesDateFormatsAsTextAndDecimalsAsRealInACommaCulture()
+    {
+        CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        using (var grid = new EnhancedDataGridView())
+        {
+            grid.Columns.Add("colDay", "日期");
+            grid.Columns.Add("colShort", "短日期");
+            grid.Columns.Add("colLen", "长度");
+            grid.Columns[0].DefaultCellStyle.Format = "dd/MM/yyyy";
+            grid.Columns[1].DefaultCellStyle.Format = "d";
+            grid.Rows.Add(new DateTime(2024, 3, 1), new DateTime(2024, 3, 1), 1.5);
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal("CREATE TABLE \"t\" (\n  \"日期\" TEXT,\n  \"短日期\" TEXT,\n  \"长度\" REAL\n);", grid.PreviewCreateTableSql("t", false));
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
     }
 }

@@ -139,7 +139,8 @@ namespace Smart.CustomComponents.DockWindows
                 // never empty at this point.
                 sb2.AppendLine($"    <Pane ID=\"{pid}\" DockState=\"{state}\" ActiveContent=\"{refIds[0]}\">");
                 sb2.AppendLine($"      <Contents Count=\"{refIds.Count}\">");
-                foreach (var r in refIds) sb2.AppendLine($"        <Content ID=\"0\" RefID=\"{r}\" />");
+                // Content IDs within a pane run from 0; RefID names the top-level Content.
+                for (int k = 0; k < refIds.Count; k++) sb2.AppendLine($"        <Content ID=\"{k}\" RefID=\"{refIds[k]}\" />");
                 sb2.AppendLine("      </Contents>");
                 sb2.Append("    </Pane>");
                 panesXml.Add(sb2.ToString());

@@ -19,6 +19,14 @@ namespace Smart.CustomComponents.DockWindows
             DockSurface instance = context?.Instance as DockSurface;
             if (instance != null && value is DockWindowItemCollection items)
             {
+                // Raising changing and changed tells the designer the property was modified,
+                // because the returned object reference does not change. Changing comes before
+                // the dialog edits, so undo records the collection as it was.
+                IComponentChangeService changeService = (provider ?? context)?.GetService(typeof(IComponentChangeService)) as IComponentChangeService;
+                var pd = TypeDescriptor.GetProperties(instance)["DockWindows"];
+                if (changeService != null)
+                    changeService.OnComponentChanging(instance, pd);
+
                 // The dialog edits the collection in place, so the same instance is returned
                 // afterwards.
                 using (DockWindowsEditorDialog dlg = new DockWindowsEditorDialog(instance, items))
@@ -26,13 +34,8 @@ namespace Smart.CustomComponents.DockWindows
                     dlg.ShowDialog();
                 }
 
-                // Raising changing and changed tells the designer the property was modified,
-                // because the returned object reference does not change.
-                IComponentChangeService changeService = (provider ?? context)?.GetService(typeof(IComponentChangeService)) as IComponentChangeService;
                 if (changeService != null)
                 {
-                    var pd = TypeDescriptor.GetProperties(instance)["DockWindows"];
-                    changeService.OnComponentChanging(instance, pd);
                     changeService.OnComponentChanged(instance, pd, items, items);
                 }
             }
