@@ -402,10 +402,11 @@ namespace MyApp
             Exception lastError = null;
             try
             {
-                // The source is opened read-only with pooling off, so this copy never writes to
-                // the project database and leaves no pooled handle on it once the using block
-                // ends.
-                using (var conn = new SQLiteConnection("Data Source=" + srcDbPath + ";Version=3;Pooling=False;ReadOnly=True;"))
+                // The source is opened with pooling off, so this copy leaves no pooled handle on
+                // it once the using block ends. It is not opened read-only: an attached database
+                // takes the flags of the connection, and the target must be created and written.
+                // The statements below write only to dst.
+                using (var conn = new SQLiteConnection("Data Source=" + srcDbPath + ";Version=3;Pooling=False;"))
                 {
                     conn.Open();
 
@@ -439,13 +440,10 @@ namespace MyApp
                         string tableSql = ts.Value;
                         if (!string.IsNullOrEmpty(tableSql))
                         {
-                            // Only the leading "CREATE TABLE name" text is retargeted to dst; a
-                            // statement written with quotes, different spacing or IF NOT EXISTS
-                            // keeps no dst prefix, and running it against main then fails because
-                            // the table already exists, which sends the whole copy to the
-                            // file-copy fallback.
-                            string createSql = tableSql.Replace("CREATE TABLE " + tableName,
-                                "CREATE TABLE dst." + tableName);
+                            // SQLite keeps each statement as "CREATE TABLE " followed by the
+                            // name as it was written (quoted or not, IF NOT EXISTS dropped), so
+                            // the dst prefix goes right after that leading text.
+                            string createSql = "CREATE TABLE dst." + tableSql.Substring("CREATE TABLE ".Length);
                             using (var cmd = new SQLiteCommand(createSql, conn))
                             {
                                 cmd.ExecuteNonQuery();

@@ -229,14 +229,14 @@ namespace MyApp
                 {
                     // 当前批处理进行中 → 入队,等此批完成后接力
                     foreach (string s in failedSpecs) if (!_aiPendingSpecs.Contains(s)) _aiPendingSpecs.Add(s);
-                    // The pending queue remembers only the first table name. Specs queued for a
-                    // different table are written back into that first table.
+                    // The pending queue takes the table of the first specs queued, not the
+                    // running batch's table, which that batch writes on its own.
                     if (_aiPendingTbl == null) _aiPendingTbl = tblName;
                     Log("[AI队列] 批次进行中," + failedSpecs.Count + " 条已加入待办(累计 " + _aiPendingSpecs.Count + ")");
                     return;
                 }
                 _aiRunning = true;
-                _aiPendingTbl = tblName;
+                _aiPendingTbl = null;
             }
 
             // Started outside the lock. _aiRunning was set under the lock, so a concurrent caller
@@ -318,11 +318,12 @@ namespace MyApp
                 {
                     // 其它批次进行中 → 入队,等它完成后接力
                     foreach (string s in specs) if (!_aiPendingSpecs.Contains(s)) _aiPendingSpecs.Add(s);
+                    if (_aiPendingTbl == null) _aiPendingTbl = tblName;
                     return;
                 }
                 // 当前没有批次运行 → 直接发起一批,标志保持 _aiRunning=true
                 _aiRunning = true;
-                _aiPendingTbl = tblName;
+                _aiPendingTbl = null;
             }
             Log("[AI队列] 接力下一批 " + specs.Count + " 条");
             RunAiBatch(specs, tblName);

@@ -62,13 +62,13 @@ namespace MyApp
                     conn.Open();
 
                     string seq;
-                    using (SQLiteCommand countCmd = new SQLiteCommand($"SELECT COUNT(*) FROM \"{yuanjianTable}\";", conn))
+                    using (SQLiteCommand countCmd = new SQLiteCommand($"SELECT COALESCE(MAX(CAST(序号 AS INTEGER)), 0) FROM \"{yuanjianTable}\";", conn))
                     {
                         int cnt = 0;
                         object o = countCmd.ExecuteScalar();
                         if (o != null && o != DBNull.Value) cnt = Convert.ToInt32(o);
-                        // The sequence number is the row count plus one. For example, 4 existing
-                        // rows give "5".
+                        // The sequence number is the highest numeric 序号 plus one, so a gap left by
+                        // a deletion gives no duplicate. For example, rows 1, 2 and 4 give "5".
                         seq = (cnt + 1).ToString();
                     }
 
@@ -112,7 +112,7 @@ namespace MyApp
                     conn.Open();
 
                     string seq;
-                    using (SQLiteCommand countCmd = new SQLiteCommand($"SELECT COUNT(*) FROM \"{yuanjianTable}\";", conn))
+                    using (SQLiteCommand countCmd = new SQLiteCommand($"SELECT COALESCE(MAX(CAST(序号 AS INTEGER)), 0) FROM \"{yuanjianTable}\";", conn))
                     {
                         int cnt = 0;
                         object o = countCmd.ExecuteScalar();
@@ -427,19 +427,22 @@ namespace MyApp
                 if (advancedDataGridView9 != null) advancedDataGridView9.EndEdit();
 
                 // Component tables are saved before cabinet tables, and those before the drawing
-                // table. An exception in one save skips the saves after it, and the empty catch
-                // hides it from the caller.
+                // table. A failed save does not stop the saves after it; the first error is shown
+                // once they have run.
+                Exception error = null;
                 if (_yuanjianTable != null && !string.IsNullOrWhiteSpace(_yuanjianTable.TableName))
-                    SaveTableToDatabase(_yuanjianTable, _currentProjectId, $"\"{_yuanjianTable.TableName}\"", null, null, force);
+                    try { SaveTableToDatabase(_yuanjianTable, _currentProjectId, $"\"{_yuanjianTable.TableName}\"", null, null, force); } catch (Exception ex) { error = error ?? ex; }
 
                 if (_xianghaoTable != null && !string.IsNullOrWhiteSpace(_xianghaoTable.TableName))
-                    SaveTableToDatabase(_xianghaoTable, _currentProjectId, $"\"{_xianghaoTable.TableName}\"", null, null, force);
+                    try { SaveTableToDatabase(_xianghaoTable, _currentProjectId, $"\"{_xianghaoTable.TableName}\"", null, null, force); } catch (Exception ex) { error = error ?? ex; }
 
                 if (_tuhaoTable != null)
                     SaveTableToDatabase(_tuhaoTable, _currentProjectId, TuhaoTableName, null, null, force);
+                if (error != null) throw error;
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(this, "保存失败:\n" + ex.Message, "保存", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
         /// <summary>
@@ -454,21 +457,24 @@ namespace MyApp
             if (advancedDataGridView4 != null) advancedDataGridView4.EndEdit();
             if (advancedDataGridView9 != null) advancedDataGridView9.EndEdit();
 
+            // A failed save does not stop the saves, the recalculation or the reload after it; the
+            // first error is shown at the end, without an owner, as the window may be closing.
+            Exception error = null;
             try
             {
                 if (_tuhaoTable != null)
-                    SaveTableToDatabase(_tuhaoTable, _currentProjectId, TuhaoTableName, null, null, true);
+                    try { SaveTableToDatabase(_tuhaoTable, _currentProjectId, TuhaoTableName, null, null, true); } catch (Exception ex) { error = error ?? ex; }
 
                 foreach (KeyValuePair<string, DataTable> kv in _xianghaoCache)
                 {
                     if (kv.Value != null && !string.IsNullOrWhiteSpace(kv.Value.TableName))
-                        SaveTableToDatabase(kv.Value, _currentProjectId, $"\"{kv.Value.TableName}\"", null, null, true);
+                        try { SaveTableToDatabase(kv.Value, _currentProjectId, $"\"{kv.Value.TableName}\"", null, null, true); } catch (Exception ex) { error = error ?? ex; }
                 }
 
                 foreach (KeyValuePair<string, DataTable> kv in _yuanjianCache)
                 {
                     if (kv.Value != null && !string.IsNullOrWhiteSpace(kv.Value.TableName))
-                        SaveTableToDatabase(kv.Value, _currentProjectId, $"\"{kv.Value.TableName}\"", null, null, true);
+                        try { SaveTableToDatabase(kv.Value, _currentProjectId, $"\"{kv.Value.TableName}\"", null, null, true); } catch (Exception ex) { error = error ?? ex; }
                 }
 
                 // 保存后重新计算，并回刷标题主表
@@ -477,9 +483,12 @@ namespace MyApp
                 // quoted price and profit just written.
                 ReloadProjectsFromDatabase();
             }
-            catch
+            catch (Exception ex)
             {
+                error = error ?? ex;
             }
+            if (error != null)
+                MessageBox.Show("保存失败:\n" + error.Message, "保存", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         private void ReloadProjectsFromDatabase()
         {

@@ -216,8 +216,7 @@ namespace MyApp
 
             decimal 利润 = 报出总价 - 成本总价;
             // Here the rate is profit over cost, for example a quote of 120 on a cost of 100 gives
-            // 0.2. The database path in RecalcAllFromDatabase divides by the quote, which would
-            // give about 0.1667.
+            // 0.2, as in the database path RecalcAllFromDatabase.
             decimal 利润率 = (成本总价 == 0m) ? 0m : (利润 / 成本总价);
 
             DataGridViewRow projectRow = FindProjectRowById(_currentProjectId);
@@ -460,10 +459,9 @@ namespace MyApp
 
                     // 6. 项目（顶层）
                     decimal projectMaoLi = projectBcSum - projectCbSum;
-                    // The project margin rate is profit divided by the quoted total, and it is 0
-                    // when nothing is quoted. The grid path in RecalcProjectRowFromTuhao divides
-                    // by cost instead, so the two paths store different rates in 利润率.
-                    decimal projectMaoLiLv = (projectBcSum == 0m) ? 0m : (projectMaoLi / projectBcSum);
+                    // The project rate 利润率 is profit divided by the cost total, as in
+                    // RecalcProjectRowFromTuhao, and it is 0 when there is no cost.
+                    decimal projectMaoLiLv = (projectCbSum == 0m) ? 0m : (projectMaoLi / projectCbSum);
 
                     UpdateProjectQuoteTotalsById(projectId, projectBoxSum, projectCbSum, projectBcSum, projectMaoLi, projectMaoLiLv);
                 }
@@ -634,7 +632,14 @@ WHERE 项目编号 = @id;";
             _isRecalculating = true;
             try
             {
-                // 只更新图号，不从元件重算箱号
+                // 不从元件重算箱号：箱号按本行数量和单台价重算，再更新图号
+                decimal 数量 = GetCellDecimal(row, "数量");
+                decimal 成本价 = GetCellDecimal(row, "单台成本") * 数量, 报出价 = GetCellDecimal(row, "单台报出") * 数量;
+                SetCell(row, "成本价", 成本价);
+                SetCell(row, "报出价", 报出价);
+                SetCell(row, "利润", 报出价 - 成本价);
+                SetCell(row, "利润率", (成本价 == 0m) ? 0m : ((报出价 - 成本价) / 成本价));
+                SetCell(row, "毛利率", (报出价 == 0m) ? 0m : ((报出价 - 成本价) / 报出价));
                 DataGridViewRow currentTh = GetFirstSelectedRow(this.advancedDataGridView9 as DataGridView);
                 if (currentTh != null)
                     RecalcTuhaoRowFromXianghao(currentTh);

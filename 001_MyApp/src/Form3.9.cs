@@ -291,9 +291,11 @@ namespace MyApp
             }
             string preserveTuhao = _currentTuhao;
             int selectedIndex = GetSelectedRowIndex(advancedDataGridView4);
-            // The new box name uses the current box count. After deletions this count can match a
-            // name that already exists.
-            string newXianghao = "新箱号" + GetXianghaoCount(_currentProjectId, _currentTuhao);
+            // The new box name starts from the current box count; after deletions that name may
+            // already exist, so the number goes up until the name is free in the box table.
+            int xhNo = int.Parse(GetXianghaoCount(_currentProjectId, _currentTuhao));
+            while (_xianghaoTable != null && _xianghaoTable.Columns.Contains("箱号") && _xianghaoTable.Select("箱号 = '新箱号" + xhNo + "'").Length > 0) xhNo++;
+            string newXianghao = "新箱号" + xhNo;
             try
             {
                 _isReloading = true;

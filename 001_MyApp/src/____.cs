@@ -172,8 +172,9 @@ namespace MyApp
             // These four keys are always present, even when empty.
             dict["单台小数位"] = (cmb单台价格.SelectedItem ?? cmb单台价格.Text ?? "").ToString();
             dict["项目小数位"] = (cmb项目总价.SelectedItem ?? cmb项目总价.Text ?? "").ToString();
-            dict["单台取整方式"] = (comboBox1.SelectedItem ?? comboBox1.Text ?? "").ToString();
-            dict["项目取整方式"] = (comboBox2.SelectedItem ?? comboBox2.Text ?? "").ToString();
+            // comboBox2 sits beside the label 单台取整 and comboBox1 beside 项目取整.
+            dict["单台取整方式"] = (comboBox2.SelectedItem ?? comboBox2.Text ?? "").ToString();
+            dict["项目取整方式"] = (comboBox1.SelectedItem ?? comboBox1.Text ?? "").ToString();
             return dict;
         }
 

@@ -387,6 +387,87 @@ public class Form3JobsTests
     }
 
     [Fact]
+    public void NewProjectStoresEachRoundingModeFromTheComboBesideItsLabel()
+    {
+        string id = null;
+        Func<Form, string, ComboBox> beside = (d, label) =>
+        {
+            Control l = All(d).First(c => c.Text == label);
+            return All(d).OfType<ComboBox>().Where(c => c.Left > l.Left && Math.Abs(c.Top - l.Top) < 10).OrderBy(c => c.Left).First();
+        };
+        Run(() =>
+        {
+            using (Answer(d =>
+            {
+                id = All(d).First(c => c.Name == "txt项目编号").Text;
+                beside(d, "单台取整：").SelectedItem = "四舍五入";
+                beside(d, "项目取整：").SelectedItem = "最近10元";
+                Button(d, "确定").PerformClick();
+            }))
+                Click("新建项目");
+        });
+        Assert.Equal(new[] { "四舍五入|最近10元" }, Query(QuoteDb(id), "SELECT 单台取整方式, 项目取整方式 FROM 项目信息"));
+    }
+
+    [Fact]
+    public void CabinetQuantityRecalculatesItsPricesAndTheProjectRateIsProfitOverCost()
+    {
+        string id = null;
+        double[] cabinet = null, drawing = null;
+        Run(() =>
+        {
+            id = Enter(Unique("Q"));
+            Menu("图号", "新建图号");
+            Menu("箱号", "新建箱号");
+            Menu("元件名称", "新建元件");
+            Edit("元件名称", 0, "表价", "100");
+            Edit("元件名称", 0, "报出系数", "1.2");
+            Edit("箱号", 0, "数量", "2");
+            cabinet = new[] { Number("箱号", 0, "成本价"), Number("箱号", 0, "报出价"), Number("箱号", 0, "利润") };
+            drawing = new[] { Number("图号", 0, "单价"), Number("图号", 0, "成本总价") };
+            CadSession.Form.Close();
+        });
+        Assert.Equal(new[] { 200d, 240d, 40d }, cabinet);
+        Assert.Equal(new[] { 240d, 200d }, drawing);
+        Assert.Equal(new[] { "200|240|0.2" }, Query(Path.Combine(PluginDir, "sjk\\advancedDataGridView6Table.db"),
+            "SELECT 成本总价, 报出总价, 利润率 FROM advancedDataGridView6Table WHERE 项目编号 = '" + id + "'"));
+    }
+
+    [Fact]
+    public void ANewCabinetAfterAMiddleOneWasDeletedGetsAFreeName()
+    {
+        List<string> names = null;
+        Run(() =>
+        {
+            Enter(Unique("B"));
+            Menu("图号", "新建图号");
+            Menu("箱号", "新建箱号"); Menu("箱号", "新建箱号"); Menu("箱号", "新建箱号");
+            Select("箱号", 1); Menu("箱号", "删除箱号");
+            Menu("箱号", "新建箱号");
+            names = Column("箱号", "箱号");
+        });
+        Assert.Equal(new[] { "新箱号1", "新箱号3", "新箱号4" }, names.OrderBy(n => n, StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public void ASaveThatFailsWhileClosingIsShown()
+    {
+        Run(() =>
+        {
+            string id = Enter(Unique("L"));
+            Menu("图号", "新建图号");
+            Edit("图号", 0, "台数", "3");
+            using (var conn = new SQLiteConnection("Data Source=" + QuoteDb(id) + ";Version=3;"))
+            {
+                conn.Open();
+                new SQLiteCommand("BEGIN EXCLUSIVE", conn).ExecuteNonQuery();
+                using (Answer()) CadSession.Form.Close();
+            }
+        });
+        Assert.Equal(new[] { "保存" }, _captions);
+    }
+
+    [Fact]
     public void ExportSavesAZipWithTheDatabaseAndMetaWhenNoImporterIsBeside()
     {
         string id = null, name = Unique("X"), zip = Path.Combine(Path.GetTempPath(), Unique("cadcj-export-") + ".zip");
@@ -405,7 +486,8 @@ public class Form3JobsTests
         Run(() =>
         {
             id = Enter(name);
-            Menu("图号", "新建图号"); Menu("图号", "新建图号");
+            Menu("图号", "新建图号"); Menu("图号", "新建图号"); Menu("图号", "新建图号");
+            Select("图号", 2); Menu("图号", "删除图号");
             using (Answer(answer, answer, answer)) Click("导出数据");
         });
         Assert.Equal(new[] { "导出项目" }, _captions);
@@ -416,6 +498,8 @@ public class Form3JobsTests
         Assert.Contains(id, meta);
         Assert.Contains(name, meta);
         Assert.Equal(new[] { "新图号1", "新图号2" }, Query(Path.Combine(dir, "项目" + id + ".db"), "SELECT 图号 FROM advancedDataGridView9Table ORDER BY rowid"));
+        // Copied through the database, not byte for byte: no page freed by the deleted drawing comes along.
+        Assert.Equal(new[] { "0" }, Query(Path.Combine(dir, "项目" + id + ".db"), "PRAGMA freelist_count"));
     }
 
     [Fact]
