@@ -154,9 +154,12 @@ namespace MyApp
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            // The new name comes from the next sequence number in the database, not from the row
-            // count. Deleted drawings therefore do not cause a name to be reused.
-            string newTuhao = "新图号" + GetNextSeqNumber(TuhaoTableName, "图号", _currentProjectId);
+            // The new name starts from the next sequence number in the database (the row count
+            // plus one); after deletions that name may already exist, so the number goes up until
+            // the name is free in the drawing table.
+            int thNo = int.Parse(GetNextSeqNumber(TuhaoTableName, "图号", _currentProjectId));
+            while (_tuhaoTable != null && _tuhaoTable.Columns.Contains("图号") && _tuhaoTable.Select("图号 = '新图号" + thNo + "'").Length > 0) thNo++;
+            string newTuhao = "新图号" + thNo;
             int selectedIndex = GetSelectedRowIndex(advancedDataGridView9);
             bool inserted = false;
             try

@@ -434,18 +434,22 @@ public class Form3JobsTests
     }
 
     [Fact]
-    public void ANewCabinetAfterAMiddleOneWasDeletedGetsAFreeName()
+    public void ANewDrawingOrCabinetAfterAMiddleOneWasDeletedGetsAFreeName()
     {
-        List<string> names = null;
+        List<string> names = null, drawings = null;
         Run(() =>
         {
             Enter(Unique("B"));
+            Menu("图号", "新建图号"); Menu("图号", "新建图号"); Menu("图号", "新建图号");
+            Select("图号", 1); Menu("图号", "删除图号");
             Menu("图号", "新建图号");
+            drawings = Column("图号", "图号");
             Menu("箱号", "新建箱号"); Menu("箱号", "新建箱号"); Menu("箱号", "新建箱号");
             Select("箱号", 1); Menu("箱号", "删除箱号");
             Menu("箱号", "新建箱号");
             names = Column("箱号", "箱号");
         });
+        Assert.Equal(new[] { "新图号1", "新图号3", "新图号4" }, drawings.OrderBy(n => n, StringComparer.Ordinal));
         Assert.Equal(new[] { "新箱号1", "新箱号3", "新箱号4" }, names.OrderBy(n => n, StringComparer.Ordinal));
     }
 
