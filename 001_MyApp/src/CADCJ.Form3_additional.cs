@@ -683,7 +683,7 @@ namespace MyApp
             // Cleaning happens before every layer, so numbers, skeleton and L5 all see the spec
             // without its count prefix.
             spec = CleanLeadingNoise(spec);
-            EnsureUserLibCsvLoaded();
+            // MatchSpecName, its only caller, has already loaded the library.
             if (_specNameLib == null || _specNameLib.Count == 0) return null;
             string norm = NormalizeSpec(spec);
             if (norm.Length == 0) return null;
