@@ -18,7 +18,7 @@ namespace Smart.CustomComponents
             if (_strip != null)
             {
                 _strip._designTimeFlag = true;   // 控件内部据此启用设计时交互
-                // 关键:仅在"全新控件、尚未加载 InitializeComponent"时才播种默认 3 个选项卡。
+                // 关键:仅在"全新控件、尚未加载 InitializeComponent"时才播种默认 2 个选项卡。
                 // 反序列化时(Loading)不能播种,否则会 Clear 掉磁盘上保存过的选项卡/分组/按钮。
                 IDesignerHost host = (IDesignerHost)GetService(typeof(IDesignerHost));
                 if (host != null && !host.Loading && _strip.Tabs.Count == 0)

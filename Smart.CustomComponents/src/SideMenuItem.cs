@@ -183,7 +183,7 @@ namespace Smart.CustomComponents
     [System.ComponentModel.ToolboxItem(false)]
     public class SideMenuPage : System.Windows.Forms.Panel
     {
-        /// <summary>关联的菜单项文字(Key)。与 SideMenuPanel.Items 中的菜单 Text 对应。</summary>
+        /// <summary>关联的菜单项文字(Key)。与 SideMenuPanel.MenuItems 中的菜单 Text 对应。</summary>
         [DisplayName("关联菜单键")]
         [Category("数据")]
         [Description("关联的菜单项文字(Key)。点击匹配的菜单项时自动显示本页。")]
