@@ -304,11 +304,11 @@ namespace Smart.CustomComponents
                 bool sel = _esSelMatrix.Contains(((long)e.ColumnIndex << 32) | (uint)e.RowIndex);
                 if (sel)
                 {
-                    Color rbg = DefaultCellStyle.BackColor;
+                    Color cellBackColor = DefaultCellStyle.BackColor;
                     // Color.Empty cannot be used as a fill, so white stands in when no back colour
                     // is set.
-                    if (rbg == Color.Empty) rbg = Color.White;
-                    _esNormalBrush!.Color = rbg;
+                    if (cellBackColor == Color.Empty) cellBackColor = Color.White;
+                    _esNormalBrush!.Color = cellBackColor;
                     // Handled is set below, so the default background is never painted. The opaque
                     // fill must come first; otherwise the translucent blue would blend over
                     // whatever was already on screen.
@@ -678,9 +678,9 @@ namespace Smart.CustomComponents
                 using (var conn = new System.Data.SQLite.SQLiteConnection(connStr))
                 {
                     conn.Open();
-                    using (var cmd = new System.Data.SQLite.SQLiteDataAdapter(sql, conn))
+                    using (var adapter = new System.Data.SQLite.SQLiteDataAdapter(sql, conn))
                     {
-                        cmd.Fill(table);
+                        adapter.Fill(table);
                     }
                 }
 

@@ -174,8 +174,8 @@ namespace Smart.CustomComponents.DockWindows
             int zOrder = 1;
             // One DockWindow is always written for each of these five states, empty ones included,
             // with ZOrderIndex running 1 to 5 in this order.
-            var push = new[] { DockState.Document, DockState.DockLeft, DockState.DockRight, DockState.DockTop, DockState.DockBottom };
-            foreach (var state in push)
+            var dockWindowOrder = new[] { DockState.Document, DockState.DockLeft, DockState.DockRight, DockState.DockTop, DockState.DockBottom };
+            foreach (var state in dockWindowOrder)
             {
                 bool has = paneRefOf.Values.Any(v => v == state);
                 sb.AppendLine($"    <DockWindow ID=\"{dockWinId}\" DockState=\"{state}\" ZOrderIndex=\"{zOrder}\">");
