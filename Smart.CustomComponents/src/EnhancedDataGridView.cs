@@ -384,8 +384,7 @@ namespace Smart.CustomComponents
                     // 编辑状态下保持默认:由编辑器正常处理粘贴
                     if (IsCurrentCellInEditMode) return base.ProcessCmdKey(ref msg, keyData);
 
-                    DataGridViewCell? cell = CurrentCell;
-                    if (cell == null) return base.ProcessCmdKey(ref msg, keyData);
+                    if (CurrentCell == null) return base.ProcessCmdKey(ref msg, keyData);
                     if (!Clipboard.ContainsText()) return base.ProcessCmdKey(ref msg, keyData);
 
                     string text = Clipboard.GetText();
@@ -425,8 +424,7 @@ namespace Smart.CustomComponents
                         return base.ProcessCmdKey(ref msg, keyData);
                     }
 
-                    DataGridViewCell? cell = CurrentCell;
-                    if (cell == null) return base.ProcessCmdKey(ref msg, keyData);
+                    if (CurrentCell == null) return base.ProcessCmdKey(ref msg, keyData);
 
                     // 非编辑状态下 BeginEdit → 全选 → WM_COPY,不调 EndEdit,编辑器随用户下一次动作自然结束。
                     if (!BeginEdit(false)) return base.ProcessCmdKey(ref msg, keyData);
