@@ -167,7 +167,7 @@ namespace Smart.CustomComponents.DockWindows
             }
             sb.AppendLine("  </Contents>");
             sb.AppendLine($"  <Panes Count=\"{panesXml.Count}\">");
-            foreach (var p in panesXml) sb.Append(p.ToString()).AppendLine();
+            foreach (var p in panesXml) sb.Append(p).AppendLine();
             sb.AppendLine("  </Panes>");
             sb.AppendLine("  <DockWindows>");
             int dockWinId = 0;
