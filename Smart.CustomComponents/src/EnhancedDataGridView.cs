@@ -203,7 +203,7 @@ namespace Smart.CustomComponents
                 foreach (DataGridViewCell item in selected)
                 {
                     // Header cells (index -1) are skipped. This keeps the header sets and the
-                    // matrix limited to data cells, which the neighbour tests above rely on.
+                    // matrix limited to data cells, which the neighbour tests in CellPainting rely on.
                     if (item == null) continue;
                     int col = item.ColumnIndex;
                     int row = item.RowIndex;
