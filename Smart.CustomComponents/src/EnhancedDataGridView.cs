@@ -203,7 +203,7 @@ namespace Smart.CustomComponents
                 foreach (DataGridViewCell item in selected)
                 {
                     // Header cells (index -1) are skipped. This keeps the header sets and the
-                    // matrix limited to data cells, which the neighbour tests above rely on.
+                    // matrix limited to data cells, which the neighbour tests in CellPainting rely on.
                     if (item == null) continue;
                     int col = item.ColumnIndex;
                     int row = item.RowIndex;
@@ -304,11 +304,11 @@ namespace Smart.CustomComponents
                 bool sel = _esSelMatrix.Contains(((long)e.ColumnIndex << 32) | (uint)e.RowIndex);
                 if (sel)
                 {
-                    Color rbg = DefaultCellStyle.BackColor;
+                    Color cellBackColor = DefaultCellStyle.BackColor;
                     // Color.Empty cannot be used as a fill, so white stands in when no back colour
                     // is set.
-                    if (rbg == Color.Empty) rbg = Color.White;
-                    _esNormalBrush!.Color = rbg;
+                    if (cellBackColor == Color.Empty) cellBackColor = Color.White;
+                    _esNormalBrush!.Color = cellBackColor;
                     // Handled is set below, so the default background is never painted. The opaque
                     // fill must come first; otherwise the translucent blue would blend over
                     // whatever was already on screen.
@@ -384,8 +384,7 @@ namespace Smart.CustomComponents
                     // 编辑状态下保持默认:由编辑器正常处理粘贴
                     if (IsCurrentCellInEditMode) return base.ProcessCmdKey(ref msg, keyData);
 
-                    DataGridViewCell? cell = CurrentCell;
-                    if (cell == null) return base.ProcessCmdKey(ref msg, keyData);
+                    if (CurrentCell == null) return base.ProcessCmdKey(ref msg, keyData);
                     if (!Clipboard.ContainsText()) return base.ProcessCmdKey(ref msg, keyData);
 
                     string text = Clipboard.GetText();
@@ -425,8 +424,7 @@ namespace Smart.CustomComponents
                         return base.ProcessCmdKey(ref msg, keyData);
                     }
 
-                    DataGridViewCell? cell = CurrentCell;
-                    if (cell == null) return base.ProcessCmdKey(ref msg, keyData);
+                    if (CurrentCell == null) return base.ProcessCmdKey(ref msg, keyData);
 
                     // 非编辑状态下 BeginEdit → 全选 → WM_COPY,不调 EndEdit,编辑器随用户下一次动作自然结束。
                     if (!BeginEdit(false)) return base.ProcessCmdKey(ref msg, keyData);
@@ -678,9 +676,9 @@ namespace Smart.CustomComponents
                 using (var conn = new System.Data.SQLite.SQLiteConnection(connStr))
                 {
                     conn.Open();
-                    using (var cmd = new System.Data.SQLite.SQLiteDataAdapter(sql, conn))
+                    using (var adapter = new System.Data.SQLite.SQLiteDataAdapter(sql, conn))
                     {
-                        cmd.Fill(table);
+                        adapter.Fill(table);
                     }
                 }
 

@@ -167,15 +167,15 @@ namespace Smart.CustomComponents.DockWindows
             }
             sb.AppendLine("  </Contents>");
             sb.AppendLine($"  <Panes Count=\"{panesXml.Count}\">");
-            foreach (var p in panesXml) sb.Append(p.ToString()).AppendLine();
+            foreach (var p in panesXml) sb.Append(p).AppendLine();
             sb.AppendLine("  </Panes>");
             sb.AppendLine("  <DockWindows>");
             int dockWinId = 0;
             int zOrder = 1;
             // One DockWindow is always written for each of these five states, empty ones included,
             // with ZOrderIndex running 1 to 5 in this order.
-            var push = new[] { DockState.Document, DockState.DockLeft, DockState.DockRight, DockState.DockTop, DockState.DockBottom };
-            foreach (var state in push)
+            var dockWindowOrder = new[] { DockState.Document, DockState.DockLeft, DockState.DockRight, DockState.DockTop, DockState.DockBottom };
+            foreach (var state in dockWindowOrder)
             {
                 bool has = paneRefOf.Values.Any(v => v == state);
                 sb.AppendLine($"    <DockWindow ID=\"{dockWinId}\" DockState=\"{state}\" ZOrderIndex=\"{zOrder}\">");
