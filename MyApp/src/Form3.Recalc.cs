@@ -104,7 +104,7 @@ namespace MyApp
             decimal 总成本单价 = 0m;
             decimal 总报出单价 = 0m;
 
-            DataGridView yjGrid = this.advancedDataGridView5 as DataGridView;
+            DataGridView yjGrid = this.advancedDataGridView5;
             if (yjGrid != null && yjGrid.Rows != null)
             {
                 // The sums are taken over the rows the component grid shows at this moment. The
@@ -151,7 +151,7 @@ namespace MyApp
             decimal 总报出价 = 0m;
             decimal 总成本价 = 0m;
 
-            DataGridView gridXh = this.advancedDataGridView4 as DataGridView;
+            DataGridView gridXh = this.advancedDataGridView4;
             if (gridXh != null && gridXh.Rows != null)
             {
                 // Only the cabinets currently shown in the cabinet grid are summed, so tuhaoRow
@@ -199,7 +199,7 @@ namespace MyApp
             decimal 成本总价 = 0m;
             decimal 报出总价 = 0m;
 
-            DataGridView gridTh = this.advancedDataGridView9 as DataGridView;
+            DataGridView gridTh = this.advancedDataGridView9;
             if (gridTh != null && gridTh.Rows != null)
             {
                 // The project totals add up the visible drawing rows. Rows hidden by a filter drop
@@ -244,7 +244,7 @@ namespace MyApp
             try
             {
                 // 1. 先重算所有元件（底层）
-                DataGridView gridYj = this.advancedDataGridView5 as DataGridView;
+                DataGridView gridYj = this.advancedDataGridView5;
                 if (gridYj != null && gridYj.Rows != null)
                 {
                     foreach (DataGridViewRow row in gridYj.Rows)
@@ -255,14 +255,14 @@ namespace MyApp
                 }
 
                 // 2. 重算当前箱号（中层）
-                DataGridViewRow currentXh = GetFirstSelectedRow(this.advancedDataGridView4 as DataGridView);
+                DataGridViewRow currentXh = GetFirstSelectedRow(this.advancedDataGridView4);
                 if (currentXh != null)
                 {
                     RecalcXianghaoRowFromYuanjian(currentXh);
                 }
 
                 // 3. 重算当前图号（上层）
-                DataGridViewRow currentTh = GetFirstSelectedRow(this.advancedDataGridView9 as DataGridView);
+                DataGridViewRow currentTh = GetFirstSelectedRow(this.advancedDataGridView9);
                 if (currentTh != null)
                 {
                     RecalcTuhaoRowFromXianghao(currentTh);
@@ -605,11 +605,11 @@ WHERE 项目编号 = @id;";
             {
                 RecalcYuanjianRow(row);
                 // 只更新当前箱号，不触发其他行
-                DataGridViewRow currentXh = GetFirstSelectedRow(this.advancedDataGridView4 as DataGridView);
+                DataGridViewRow currentXh = GetFirstSelectedRow(this.advancedDataGridView4);
                 if (currentXh != null)
                 {
                     RecalcXianghaoRowFromYuanjian(currentXh);
-                    DataGridViewRow currentTh = GetFirstSelectedRow(this.advancedDataGridView9 as DataGridView);
+                    DataGridViewRow currentTh = GetFirstSelectedRow(this.advancedDataGridView9);
                     if (currentTh != null)
                         RecalcTuhaoRowFromXianghao(currentTh);
                 }
@@ -643,7 +643,7 @@ WHERE 项目编号 = @id;";
                 SetCell(row, "利润", 报出价 - 成本价);
                 SetCell(row, "利润率", (成本价 == 0m) ? 0m : ((报出价 - 成本价) / 成本价));
                 SetCell(row, "毛利率", (报出价 == 0m) ? 0m : ((报出价 - 成本价) / 报出价));
-                DataGridViewRow currentTh = GetFirstSelectedRow(this.advancedDataGridView9 as DataGridView);
+                DataGridViewRow currentTh = GetFirstSelectedRow(this.advancedDataGridView9);
                 if (currentTh != null)
                     RecalcTuhaoRowFromXianghao(currentTh);
             }
@@ -722,7 +722,7 @@ WHERE 项目编号 = @id;";
                 this.advancedDataGridView9.SelectedCells.Count > 1)
                 return;
 
-            DataGridViewRow row = GetFirstSelectedRow(this.advancedDataGridView9 as DataGridView);
+            DataGridViewRow row = GetFirstSelectedRow(this.advancedDataGridView9);
             if (row == null) return;
 
             string newTuhao = GetCellValueAsString(row, "图号");
@@ -741,7 +741,7 @@ WHERE 项目编号 = @id;";
                 this.advancedDataGridView4.SelectedCells.Count > 1)
                 return;
 
-            DataGridViewRow row = GetFirstSelectedRow(this.advancedDataGridView4 as DataGridView);
+            DataGridViewRow row = GetFirstSelectedRow(this.advancedDataGridView4);
             if (row == null) return;
 
             string newXianghao = GetCellValueAsString(row, "箱号");
