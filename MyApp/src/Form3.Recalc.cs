@@ -398,15 +398,15 @@ namespace MyApp
                                                 decimal bcxsVal = ParseDecimal(reader.IsDBNull(3) ? "" : reader.GetValue(3));
                                                 decimal sl = ParseDecimal(reader.IsDBNull(4) ? "" : reader.GetValue(4));
 
-                                                decimal burl = bj * cgxs;
-                                                decimal yjCbj = burl * sl;
-                                                decimal bcj = burl * bcxsVal;
+                                                decimal cgdj = bj * cgxs;
+                                                decimal yjCbj = cgdj * sl;
+                                                decimal bcj = cgdj * bcxsVal;
                                                 decimal yjBcj = bcj * sl;
 
                                                 xhChengBenSum += yjCbj;
                                                 xhBcSum += yjBcj;
 
-                                                UpdateYuanjianCalc(conn, yjQuoted, yjRowId, burl, yjCbj, bcj, yjBcj);
+                                                UpdateYuanjianCalc(conn, yjQuoted, yjRowId, cgdj, yjCbj, bcj, yjBcj);
                                             }
                                         }
                                     }
