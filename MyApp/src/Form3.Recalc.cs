@@ -437,20 +437,20 @@ namespace MyApp
                             // 5. 图号（上层）
                             decimal boxSum = tuBoxSum;
                             decimal baoChuZongJia = tuBcSum;
-                            // Despite the name, this holds the drawing total price (the quoted sum
-                            // times 台数), and it is passed as 总价. The box count passed as 箱柜数量 is
-                            // boxSum. For example, tuBcSum 1200 with TaiShu 3 gives 3600.
-                            decimal xiangGuiShuLiang = baoChuZongJia * th.TaiShu;
+                            // This holds the drawing total price (the quoted sum times 台数), and it
+                            // is passed as 总价. The box count passed as 箱柜数量 is boxSum. For
+                            // example, tuBcSum 1200 with TaiShu 3 gives 3600.
+                            decimal zongJia = baoChuZongJia * th.TaiShu;
                             decimal chengBenZongJia = tuCbSum * th.TaiShu;
-                            decimal maoLi = xiangGuiShuLiang - chengBenZongJia;
-                            decimal tuMaoLiLv = (xiangGuiShuLiang == 0m) ? 0m : (maoLi / xiangGuiShuLiang);
+                            decimal maoLi = zongJia - chengBenZongJia;
+                            decimal tuMaoLiLv = (zongJia == 0m) ? 0m : (maoLi / zongJia);
 
                             projectBoxSum += boxSum;
                             projectCbSum += chengBenZongJia;
-                            projectBcSum += xiangGuiShuLiang;
+                            projectBcSum += zongJia;
 
                             UpdateTuhaoCalc(conn, th.RowId,
-                                boxSum, baoChuZongJia, xiangGuiShuLiang, chengBenZongJia, maoLi, tuMaoLiLv);
+                                boxSum, baoChuZongJia, zongJia, chengBenZongJia, maoLi, tuMaoLiLv);
                         }
                         catch (Exception ex)
                         {
