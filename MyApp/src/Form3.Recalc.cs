@@ -460,12 +460,12 @@ namespace MyApp
                     }
 
                     // 6. 项目（顶层）
-                    decimal projectMaoLi = projectBcSum - projectCbSum;
+                    decimal projectLiRun = projectBcSum - projectCbSum;
                     // The project rate 利润率 is profit divided by the cost total, as in
                     // RecalcProjectRowFromTuhao, and it is 0 when there is no cost.
-                    decimal projectMaoLiLv = (projectCbSum == 0m) ? 0m : (projectMaoLi / projectCbSum);
+                    decimal projectLiRunLv = (projectCbSum == 0m) ? 0m : (projectLiRun / projectCbSum);
 
-                    UpdateProjectQuoteTotalsById(projectId, projectBoxSum, projectCbSum, projectBcSum, projectMaoLi, projectMaoLiLv);
+                    UpdateProjectQuoteTotalsById(projectId, projectBoxSum, projectCbSum, projectBcSum, projectLiRun, projectLiRunLv);
                 }
             }
             catch (Exception ex)
