@@ -77,9 +77,9 @@ namespace MyApp
                 // DataRow.ItemArray returns a copy of the values, so they outlast removing the
                 // row. A removed row cannot be inserted back, so a fresh row from NewRow carries
                 // them to targetIndex.
-                var dt = table.Rows[curIndex];
-                var values = dt.ItemArray;
-                table.Rows.Remove(dt);
+                var movedRow = table.Rows[curIndex];
+                var values = movedRow.ItemArray;
+                table.Rows.Remove(movedRow);
                 var newRow = table.NewRow();
                 newRow.ItemArray = values;
                 table.Rows.InsertAt(newRow, targetIndex);
@@ -255,10 +255,10 @@ namespace MyApp
                     if (!string.IsNullOrEmpty(tuhao))
                     {
                         _xianghaoCache.Remove(tuhao);
-                        var xmKeys = new List<string>();
+                        var yjKeys = new List<string>();
                         foreach (var key in _yuanjianCache.Keys)
-                            if (key.StartsWith(tuhao + "\n")) xmKeys.Add(key);
-                        foreach (var key in xmKeys) _yuanjianCache.Remove(key);
+                            if (key.StartsWith(tuhao + "\n")) yjKeys.Add(key);
+                        foreach (var key in yjKeys) _yuanjianCache.Remove(key);
                     }
                 }
                 // The remaining drawings are renumbered so that 序号 stays contiguous after rows are
@@ -391,8 +391,8 @@ namespace MyApp
                 }
                 // The box table name is looked up from the database after the deletes, so the
                 // renumber targets the table that now exists.
-                string preserveXianghaoTbl = GetXianghaoTableByIndex(_currentProjectId, _currentTuhao);
-                if (!string.IsNullOrEmpty(preserveXianghaoTbl)) RenumberTable(_currentProjectId, "\"" + preserveXianghaoTbl + "\"");
+                string xianghaoTbl = GetXianghaoTableByIndex(_currentProjectId, _currentTuhao);
+                if (!string.IsNullOrEmpty(xianghaoTbl)) RenumberTable(_currentProjectId, "\"" + xianghaoTbl + "\"");
                 // The cached box list for this drawing is dropped so that the reload reads the
                 // database instead of the list from before the delete.
                 if (!string.IsNullOrEmpty(_currentTuhao)) _xianghaoCache.Remove(_currentTuhao);
@@ -520,8 +520,8 @@ namespace MyApp
                 // is done once at the end, so the later values do not shift while deleting.
                 foreach (var y in yuanjiansToDelete)
                     DeleteYuanjian(_currentProjectId, _currentTuhao, _currentXianghao, y);
-                string preserveYuanjianTbl = GetYuanjianTableByIndex(_currentProjectId, _currentTuhao, _currentXianghao);
-                if (!string.IsNullOrEmpty(preserveYuanjianTbl)) RenumberTable(_currentProjectId, "\"" + preserveYuanjianTbl + "\"");
+                string yuanjianTbl = GetYuanjianTableByIndex(_currentProjectId, _currentTuhao, _currentXianghao);
+                if (!string.IsNullOrEmpty(yuanjianTbl)) RenumberTable(_currentProjectId, "\"" + yuanjianTbl + "\"");
                 string yuanjianCacheKey = _currentTuhao + "\n" + _currentXianghao;
                 _yuanjianCache.Remove(yuanjianCacheKey);
                 ReloadYuanjianByXianghao(_currentProjectId, _currentTuhao, _currentXianghao);
@@ -645,12 +645,12 @@ namespace MyApp
 
                 // If no component table is found, nothing is saved, and the error below stops the
                 // frames from being erased and the drawing from being saved.
-                string preserveYuanjianTbl = GetYuanjianTableByIndex(_currentProjectId, _currentTuhao, _currentXianghao);
-                if (!string.IsNullOrEmpty(preserveYuanjianTbl))
+                string yuanjianTbl = GetYuanjianTableByIndex(_currentProjectId, _currentTuhao, _currentXianghao);
+                if (!string.IsNullOrEmpty(yuanjianTbl))
                 {
-                    SaveTableToDatabase(_yuanjianTable, _currentProjectId, "\"" + preserveYuanjianTbl + "\"", null, null, true);
+                    SaveTableToDatabase(_yuanjianTable, _currentProjectId, "\"" + yuanjianTbl + "\"", null, null, true);
                     _yuanjianTable.AcceptChanges();
-                    RenumberTable(_currentProjectId, "\"" + preserveYuanjianTbl + "\"");
+                    RenumberTable(_currentProjectId, "\"" + yuanjianTbl + "\"");
                 }
                 else throw new InvalidOperationException("未找到当前箱号的元件表,合并结果未保存。");
 
