@@ -168,8 +168,7 @@ namespace MyApp
             // Lookup is case-insensitive on the input ("dz47" becomes "DZ"). A missing code
             // returns null, as does a non-string entry.
             string code = s.Substring(0, 2).ToUpperInvariant();
-            object v = s_GbClassCodes[code];
-            return v as string;
+            return s_GbClassCodes[code] as string;
         }
 
         // 厂商自定义前缀(约定/简写)匹配:按前缀长度从长到短查规则表。
@@ -451,8 +450,7 @@ namespace MyApp
                         {
                             foreach (string line in appendLines)
                             {
-                                string tbl = line;
-                                aw.WriteLine(tbl);
+                                aw.WriteLine(line);
                             }
                         }
                         ok = true;
@@ -470,10 +468,9 @@ namespace MyApp
                     {
                         foreach (string line in appendLines)
                         {
-                            string tbl = line;
                             // Names and specs containing commas split wrongly here. The entry
                             // takes only the first two fields.
-                            string[] parts = tbl.Split(',');
+                            string[] parts = line.Split(',');
                             if (parts.Length < 2) continue;
                             _specNameLib.Add(new SpecNameEntry { Name = parts[0], NormSpec = NormalizeSpec(parts[1]), Numbers = ExtractNumbers(parts[1]), Skeleton = ExtractSkeleton(parts[1]) });
                         }
