@@ -200,13 +200,13 @@ namespace MyApp
         ///   - 文件以"元件名称"开头，第 2 列"规格型号"，第 10 列"元件类型"
         ///   - 数据从第 2 行开始（第 1 行是表头）
         ///   - CSV 编码自动探测（优先 UTF-8 BOM，否则 GBK）
-        ///   - 【v16】把第 10 列"元件类型"=="前缀"的行识别为同义词映射
+        ///   - 把第 10 列"元件类型"=="前缀"的行识别为同义词映射
         ///            (例如 QF⇒断路器, KM⇒接触器)</summary>
         private static void EnsureUserLibCsvLoaded()
         {
             try
             {
-                // 【v16 P53 修复】扩大搜索域：exe 目录 + 上级目录
+                // 搜索域：exe 目录 + 上级目录
                 List<string> searchDirs = new List<string>();
                 try
                 {
@@ -240,7 +240,7 @@ namespace MyApp
                 }
                 if (foundPath == null) return;
 
-                // 【v16 缓存失效】路径或 mtime 与已缓存不同则重载
+                // 路径或 mtime 与已缓存不同则重载
                 if (_specNameLib != null
                     && string.Equals(foundPath, _specLibCsvPath, StringComparison.OrdinalIgnoreCase)
                     && foundTime == _specLibCsvTime)
@@ -248,14 +248,14 @@ namespace MyApp
 
                 List<SpecNameEntry> list = new List<SpecNameEntry>();
                 List<string[]> rules = new List<string[]>();
-                // 【v16 P53 文件锁】用 FileShare.ReadWrite 允许用户在 Excel 打开 CSV 同时读取
+                // 用 FileShare.ReadWrite 允许用户在 Excel 打开 CSV 同时读取
                 using (FileStream fs = new FileStream(foundPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (StreamReader sr = new StreamReader(fs, DetectCsvEncoding(fs)))
                 {
                     string line;
                     // Only the first non-blank row is checked as a header, and only if its first
                     // cell is exactly 元件名称. A data row in that position is kept.
-                    bool firstRow = true;  // 【v16 表头行检测】
+                    bool firstRow = true;  // 表头行检测
                     while ((line = sr.ReadLine()) != null)
                     {
                         // Each physical line is parsed on its own, so a quoted field containing a
@@ -267,7 +267,7 @@ namespace MyApp
                         string colName = parts[0].Trim();    // 第 1 列：元件名称
                         string colSpec = parts[1].Trim();    // 第 2 列：规格型号
 
-                        // 【v16 表头行双重校验】第一行且第 1 列正好是"元件名称" → 跳过
+                        // 第一行且第 1 列正好是"元件名称" → 跳过
                         if (firstRow)
                         {
                             firstRow = false;
@@ -305,8 +305,8 @@ namespace MyApp
                 // before this point leaves the previous library and rules in place.
                 _specNameLib   = list;
                 _prefixRules   = rules;       // L0 同义词表
-                _specLibCsvPath = foundPath;  // 【v16 缓存】记路径
-                _specLibCsvTime = foundTime;  // 【v16 缓存】记 mtime
+                _specLibCsvPath = foundPath;  // 记路径
+                _specLibCsvTime = foundTime;  // 记 mtime
                 lock (_specMatchCacheLock) _specMatchCache.Clear();
                 WriteDebugLog($"[用户库匹配] 加载CSV: {foundPath} 条数={list.Count} 前缀规则={rules.Count}");
             }
@@ -497,7 +497,7 @@ namespace MyApp
             if (NumbersEqual(a, b)) return true;
             if (TrySplitAndCompatible(a, b)) return true;
             if (TrySplitAndCompatible(b, a)) return true;
-            // L3 修复：ARG3-160AD2 ↔ ARG3-160 等尾随梯级数字不同场景
+            // L3：ARG3-160AD2 ↔ ARG3-160 等尾随梯级数字不同场景
             // 规则：drop 一个长 ≥2 位的数字要求 seq 有重复数字，确保是单位/型号梯级噪音（非编码数字）
             // 以下 guard 杜绝单数字无后缀场景（如 11YU / NXM-63H 等同型号变体）误命
             if (TryDropFrameCurrent(a, b)) return true;
@@ -557,13 +557,13 @@ namespace MyApp
         }
 
         /// <summary>提取骨架 —— 仅保留大写字母（如 VIGI）
-        /// v12 优化: 末尾遇到 "数字+A/V/W/VA/KW/HZ/KA" 单位时停止</summary>
+        /// 末尾遇到 "数字+A/V/W/VA/KW/HZ/KA" 单位时停止</summary>
         private static string ExtractSkeleton(string spec)
         {
             if (string.IsNullOrEmpty(spec)) return "";
             string ns = NormalizeKeepSeparators(spec);
             StringBuilder sb = new StringBuilder();
-            // v12 修复: 遇末尾单位尾缀停止.
+            // 遇末尾单位尾缀停止.
             for (int i = 0; i < ns.Length; i++)
             {
                 char c = ns[i];
