@@ -501,7 +501,7 @@ namespace MyApp
             }
         }
         /// <summary>
-        /// 各表右键菜单构建：菜单与表名深度绑定，不再依赖任何选项卡选择。
+        /// 各表右键菜单构建：菜单与表名深度绑定，不依赖任何选项卡选择。
         /// </summary>
         private void BuildContextMenus()
         {
