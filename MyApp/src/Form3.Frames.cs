@@ -350,8 +350,8 @@ namespace MyApp
             if (conn == null || string.IsNullOrWhiteSpace(tableName)) return false;
             try
             {
-                // Callers pass names wrapped in double quotes for use in SQL, so the quotes are
-                // removed here to match the bare names stored in sqlite_master.
+                // A name wrapped in double quotes for use in SQL loses the quotes here, so it
+                // matches the bare names stored in sqlite_master.
                 string name = tableName.Trim().Trim('"');
                 using (System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand(
                     "SELECT name FROM sqlite_master WHERE type='table' AND name=@n;", conn))

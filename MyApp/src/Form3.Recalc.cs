@@ -338,8 +338,8 @@ namespace MyApp
                             string xhTable = GetXianghaoTableByIndex(th.Tuhao, conn);
                             if (string.IsNullOrEmpty(xhTable))
                             {
-                                // A drawing whose cabinet table cannot be found is reset, and
-                                // every computed column becomes NULL.
+                                // A drawing whose cabinet table cannot be found is reset: its
+                                // money columns become NULL and 毛利率 becomes 0.
                                 UpdateTuhaoCalc(conn, th.RowId, 0m, 0m, 0m, 0m, 0m, 0m);
                                 continue;
                             }
