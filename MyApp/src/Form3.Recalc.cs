@@ -104,7 +104,7 @@ namespace MyApp
             decimal 总成本单价 = 0m;
             decimal 总报出单价 = 0m;
 
-            DataGridView yjGrid = this.advancedDataGridView5 as DataGridView;
+            DataGridView yjGrid = this.advancedDataGridView5;
             if (yjGrid != null && yjGrid.Rows != null)
             {
                 // The sums are taken over the rows the component grid shows at this moment. The
@@ -151,7 +151,7 @@ namespace MyApp
             decimal 总报出价 = 0m;
             decimal 总成本价 = 0m;
 
-            DataGridView gridXh = this.advancedDataGridView4 as DataGridView;
+            DataGridView gridXh = this.advancedDataGridView4;
             if (gridXh != null && gridXh.Rows != null)
             {
                 // Only the cabinets currently shown in the cabinet grid are summed, so tuhaoRow
@@ -199,7 +199,7 @@ namespace MyApp
             decimal 成本总价 = 0m;
             decimal 报出总价 = 0m;
 
-            DataGridView gridTh = this.advancedDataGridView9 as DataGridView;
+            DataGridView gridTh = this.advancedDataGridView9;
             if (gridTh != null && gridTh.Rows != null)
             {
                 // The project totals add up the visible drawing rows. Rows hidden by a filter drop
@@ -244,7 +244,7 @@ namespace MyApp
             try
             {
                 // 1. 先重算所有元件（底层）
-                DataGridView gridYj = this.advancedDataGridView5 as DataGridView;
+                DataGridView gridYj = this.advancedDataGridView5;
                 if (gridYj != null && gridYj.Rows != null)
                 {
                     foreach (DataGridViewRow row in gridYj.Rows)
@@ -255,14 +255,14 @@ namespace MyApp
                 }
 
                 // 2. 重算当前箱号（中层）
-                DataGridViewRow currentXh = GetFirstSelectedRow(this.advancedDataGridView4 as DataGridView);
+                DataGridViewRow currentXh = GetFirstSelectedRow(this.advancedDataGridView4);
                 if (currentXh != null)
                 {
                     RecalcXianghaoRowFromYuanjian(currentXh);
                 }
 
                 // 3. 重算当前图号（上层）
-                DataGridViewRow currentTh = GetFirstSelectedRow(this.advancedDataGridView9 as DataGridView);
+                DataGridViewRow currentTh = GetFirstSelectedRow(this.advancedDataGridView9);
                 if (currentTh != null)
                 {
                     RecalcTuhaoRowFromXianghao(currentTh);
@@ -338,8 +338,8 @@ namespace MyApp
                             string xhTable = GetXianghaoTableByIndex(th.Tuhao, conn);
                             if (string.IsNullOrEmpty(xhTable))
                             {
-                                // A drawing whose cabinet table cannot be found is reset, and
-                                // every computed column becomes NULL.
+                                // A drawing whose cabinet table cannot be found is reset: its
+                                // money columns become NULL and 毛利率 becomes 0.
                                 UpdateTuhaoCalc(conn, th.RowId, 0m, 0m, 0m, 0m, 0m, 0m);
                                 continue;
                             }
@@ -398,15 +398,15 @@ namespace MyApp
                                                 decimal bcxsVal = ParseDecimal(reader.IsDBNull(3) ? "" : reader.GetValue(3));
                                                 decimal sl = ParseDecimal(reader.IsDBNull(4) ? "" : reader.GetValue(4));
 
-                                                decimal burl = bj * cgxs;
-                                                decimal yjCbj = burl * sl;
-                                                decimal bcj = burl * bcxsVal;
+                                                decimal cgdj = bj * cgxs;
+                                                decimal yjCbj = cgdj * sl;
+                                                decimal bcj = cgdj * bcxsVal;
                                                 decimal yjBcj = bcj * sl;
 
                                                 xhChengBenSum += yjCbj;
                                                 xhBcSum += yjBcj;
 
-                                                UpdateYuanjianCalc(conn, yjQuoted, yjRowId, burl, yjCbj, bcj, yjBcj);
+                                                UpdateYuanjianCalc(conn, yjQuoted, yjRowId, cgdj, yjCbj, bcj, yjBcj);
                                             }
                                         }
                                     }
@@ -437,20 +437,20 @@ namespace MyApp
                             // 5. 图号（上层）
                             decimal boxSum = tuBoxSum;
                             decimal baoChuZongJia = tuBcSum;
-                            // Despite the name, this holds the drawing total price (the quoted sum
-                            // times 台数), and it is passed as 总价. The box count passed as 箱柜数量 is
-                            // boxSum. For example, tuBcSum 1200 with TaiShu 3 gives 3600.
-                            decimal xiangGuiShuLiang = baoChuZongJia * th.TaiShu;
+                            // This holds the drawing total price (the quoted sum times 台数), and it
+                            // is passed as 总价. The box count passed as 箱柜数量 is boxSum. For
+                            // example, tuBcSum 1200 with TaiShu 3 gives 3600.
+                            decimal zongJia = baoChuZongJia * th.TaiShu;
                             decimal chengBenZongJia = tuCbSum * th.TaiShu;
-                            decimal maoLi = xiangGuiShuLiang - chengBenZongJia;
-                            decimal tuMaoLiLv = (xiangGuiShuLiang == 0m) ? 0m : (maoLi / xiangGuiShuLiang);
+                            decimal maoLi = zongJia - chengBenZongJia;
+                            decimal tuMaoLiLv = (zongJia == 0m) ? 0m : (maoLi / zongJia);
 
                             projectBoxSum += boxSum;
                             projectCbSum += chengBenZongJia;
-                            projectBcSum += xiangGuiShuLiang;
+                            projectBcSum += zongJia;
 
                             UpdateTuhaoCalc(conn, th.RowId,
-                                boxSum, baoChuZongJia, xiangGuiShuLiang, chengBenZongJia, maoLi, tuMaoLiLv);
+                                boxSum, baoChuZongJia, zongJia, chengBenZongJia, maoLi, tuMaoLiLv);
                         }
                         catch (Exception ex)
                         {
@@ -460,12 +460,12 @@ namespace MyApp
                     }
 
                     // 6. 项目（顶层）
-                    decimal projectMaoLi = projectBcSum - projectCbSum;
+                    decimal projectLiRun = projectBcSum - projectCbSum;
                     // The project rate 利润率 is profit divided by the cost total, as in
                     // RecalcProjectRowFromTuhao, and it is 0 when there is no cost.
-                    decimal projectMaoLiLv = (projectCbSum == 0m) ? 0m : (projectMaoLi / projectCbSum);
+                    decimal projectLiRunLv = (projectCbSum == 0m) ? 0m : (projectLiRun / projectCbSum);
 
-                    UpdateProjectQuoteTotalsById(projectId, projectBoxSum, projectCbSum, projectBcSum, projectMaoLi, projectMaoLiLv);
+                    UpdateProjectQuoteTotalsById(projectId, projectBoxSum, projectCbSum, projectBcSum, projectLiRun, projectLiRunLv);
                 }
             }
             catch (Exception ex)
@@ -605,11 +605,11 @@ WHERE 项目编号 = @id;";
             {
                 RecalcYuanjianRow(row);
                 // 只更新当前箱号，不触发其他行
-                DataGridViewRow currentXh = GetFirstSelectedRow(this.advancedDataGridView4 as DataGridView);
+                DataGridViewRow currentXh = GetFirstSelectedRow(this.advancedDataGridView4);
                 if (currentXh != null)
                 {
                     RecalcXianghaoRowFromYuanjian(currentXh);
-                    DataGridViewRow currentTh = GetFirstSelectedRow(this.advancedDataGridView9 as DataGridView);
+                    DataGridViewRow currentTh = GetFirstSelectedRow(this.advancedDataGridView9);
                     if (currentTh != null)
                         RecalcTuhaoRowFromXianghao(currentTh);
                 }
@@ -643,7 +643,7 @@ WHERE 项目编号 = @id;";
                 SetCell(row, "利润", 报出价 - 成本价);
                 SetCell(row, "利润率", (成本价 == 0m) ? 0m : ((报出价 - 成本价) / 成本价));
                 SetCell(row, "毛利率", (报出价 == 0m) ? 0m : ((报出价 - 成本价) / 报出价));
-                DataGridViewRow currentTh = GetFirstSelectedRow(this.advancedDataGridView9 as DataGridView);
+                DataGridViewRow currentTh = GetFirstSelectedRow(this.advancedDataGridView9);
                 if (currentTh != null)
                     RecalcTuhaoRowFromXianghao(currentTh);
             }
@@ -722,7 +722,7 @@ WHERE 项目编号 = @id;";
                 this.advancedDataGridView9.SelectedCells.Count > 1)
                 return;
 
-            DataGridViewRow row = GetFirstSelectedRow(this.advancedDataGridView9 as DataGridView);
+            DataGridViewRow row = GetFirstSelectedRow(this.advancedDataGridView9);
             if (row == null) return;
 
             string newTuhao = GetCellValueAsString(row, "图号");
@@ -741,7 +741,7 @@ WHERE 项目编号 = @id;";
                 this.advancedDataGridView4.SelectedCells.Count > 1)
                 return;
 
-            DataGridViewRow row = GetFirstSelectedRow(this.advancedDataGridView4 as DataGridView);
+            DataGridViewRow row = GetFirstSelectedRow(this.advancedDataGridView4);
             if (row == null) return;
 
             string newXianghao = GetCellValueAsString(row, "箱号");
