@@ -157,7 +157,7 @@ namespace MyApp
         }
 
         #region 窗口加载
-        /// <summary>窗口加载初始化(原 Form3_Load 委托目标)。</summary>
+        /// <summary>窗口加载初始化。</summary>
         private void Form3_Load_Impl(object s, EventArgs e)
         {
             try
