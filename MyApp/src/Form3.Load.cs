@@ -84,9 +84,9 @@ namespace MyApp
         #endregion
 
         // CADPA 参数框
-        private void 单台报出捕捉(object s, EventArgs e) => SendCadPaCommand("CADPATU");
-        private void 总箱号捕捉(object s, EventArgs e) => SendCadPaCommand("CADPAXH");
-        private void 柜体捕捉(object s, EventArgs e) => SendCadPaCommand("CADPAYJ");
+        private void 图号捕捉(object s, EventArgs e) => SendCadPaCommand("CADPATU");
+        private void 箱号捕捉(object s, EventArgs e) => SendCadPaCommand("CADPAXH");
+        private void 元件捕捉(object s, EventArgs e) => SendCadPaCommand("CADPAYJ");
         private void DeepSeek配置(object s, EventArgs e) => ShowDeepSeekSettings();
 
         // ---------------- DataError: 屏蔽无效初始值弹窗 ----------------
