@@ -32,11 +32,10 @@ namespace MyApp
                 var prms = new List<string>();
                 foreach (var key in values.Keys)
                 {
-                    var k = key;
-                    if (existingCols.Contains(k))
+                    if (existingCols.Contains(key))
                     {
-                        cols.Add(k);
-                        prms.Add("@" + k);
+                        cols.Add(key);
+                        prms.Add("@" + key);
                     }
                 }
                 // When no key matches a column, nothing is written and 0 is returned. The quote
@@ -53,8 +52,7 @@ namespace MyApp
                     {
                         foreach (var c in cols)
                         {
-                            var k = c;
-                            cmd.Parameters.AddWithValue("@" + k, values[k]);
+                            cmd.Parameters.AddWithValue("@" + c, values[c]);
                         }
                         n = cmd.ExecuteNonQuery();
                     }

@@ -357,8 +357,7 @@ namespace MyApp
                         {
                             foreach (string col in columns)
                             {
-                                string colName = col;
-                                insertCmd.Parameters.Add("@" + colName, DbType.String);
+                                insertCmd.Parameters.Add("@" + col, DbType.String);
                             }
 
                             // If Prepare fails, the command still runs unprepared for each row.
@@ -373,12 +372,11 @@ namespace MyApp
 
                                 foreach (string col in columns)
                                 {
-                                    string colName = col;
-                                    object v = row[colName];
+                                    object v = row[col];
                                     // Every value is written as text and null becomes an empty
                                     // string. For example, a double 12.5 is stored as "12.5" and
                                     // DBNull as "".
-                                    insertCmd.Parameters["@" + colName].Value =
+                                    insertCmd.Parameters["@" + col].Value =
                                         (v == null || v == DBNull.Value) ? "" : v.ToString();
                                 }
 
