@@ -90,11 +90,11 @@ namespace MyApp
         private void CascadeDeleteByProject(string projectId)
         {
             if (string.IsNullOrWhiteSpace(projectId)) return;
-            var dwg = GetQuoteDbPath(projectId);
-            if (!System.IO.File.Exists(dwg)) return;
+            var dbPath = GetQuoteDbPath(projectId);
+            if (!System.IO.File.Exists(dbPath)) return;
             // Deletion errors, such as a file locked by another process, are ignored. The file may
             // remain on disk.
-            try { System.IO.File.Delete(dwg); } catch { }
+            try { System.IO.File.Delete(dbPath); } catch { }
         }
 
         /// <summary>读取项目表全部记录(供项目UI刷新使用)</summary>
@@ -531,7 +531,7 @@ namespace MyApp
                         string joinedTh = string.Join("|", sortedThs.ToArray());
 
                         // ① 和旧数据规格化匹配(文本Handle 排序拼接)
-                        var mergedExistRootRows = new List<string>();
+                        var mergedOldFrames = new List<string>();
                         bool mergedRowFound = false;
                         // The first check matches an earlier merged row by both the joined spec
                         // and the sorted handle string. Its frame handles are collected so the old
@@ -548,7 +548,7 @@ namespace MyApp
                                 if (fh != null && fh != DBNull.Value)
                                 {
                                     var fhStr = fh.ToString();
-                                    if (!string.IsNullOrWhiteSpace(fhStr) && !mergedExistRootRows.Contains(fhStr)) mergedExistRootRows.Add(fhStr);
+                                    if (!string.IsNullOrWhiteSpace(fhStr) && !mergedOldFrames.Contains(fhStr)) mergedOldFrames.Add(fhStr);
                                 }
                             }
                         }
@@ -586,7 +586,7 @@ namespace MyApp
                                     int n = cmd.ExecuteNonQuery();
                                     skipDup += n;
                                 }
-                                foreach (var rfh in mergedExistRootRows)
+                                foreach (var rfh in mergedOldFrames)
                                     if (!deletedFrameHandles.Contains(rfh)) deletedFrameHandles.Add(rfh);
                             }
                             if (perTextMatch)
@@ -601,8 +601,8 @@ namespace MyApp
                                     using (var chk = new SQLiteCommand("SELECT COUNT(*) FROM \"" + yuanjianTable + "\" WHERE 文本Handle=@th;", conn))
                                     {
                                         chk.Parameters.AddWithValue("@th", v.TextHandle);
-                                        object cout = chk.ExecuteScalar();
-                                        int cnt = (cout != null && cout != DBNull.Value) ? Convert.ToInt32(cout) : 0;
+                                        object countObj = chk.ExecuteScalar();
+                                        int cnt = (countObj != null && countObj != DBNull.Value) ? Convert.ToInt32(countObj) : 0;
                                         if (cnt > 0)
                                         {
                                             using (var cmd = new SQLiteCommand("DELETE FROM \"" + yuanjianTable + "\" WHERE 文本Handle=@th;", conn))
@@ -633,8 +633,8 @@ namespace MyApp
                         // —— 不是同一框：逐条按文本Handle匹配 ——
                         foreach (var v in valid)
                         {
-                            var nearbyExists = GetYuanjianFrameHandlesByTextHandle(_currentProjectId, _currentTuhao, _currentXianghao, v.Text, v.TextHandle);
-                            if (nearbyExists.Count > 0)
+                            var oldFrames = GetYuanjianFrameHandlesByTextHandle(_currentProjectId, _currentTuhao, _currentXianghao, v.Text, v.TextHandle);
+                            if (oldFrames.Count > 0)
                             {
                                 // This deletes by text handle alone. Any row in this table that
                                 // carries the same handle goes, including a merged row only if its
@@ -645,7 +645,7 @@ namespace MyApp
                                     int n = cmd.ExecuteNonQuery();
                                     skipDup += n;
                                 }
-                                foreach (var ofh in nearbyExists)
+                                foreach (var ofh in oldFrames)
                                     deletedFrameHandles.Add(ofh);
                                 if (!string.IsNullOrWhiteSpace(v.FrameHandle)) pickedFrameHandles.Add(v.FrameHandle);
                             }

@@ -120,8 +120,8 @@ namespace MyApp
                 return 1;
             try
             {
-                string conn = "Data Source=" + _dbPath + ";Version=3;";
-                using (SQLiteConnection c = new SQLiteConnection(conn))
+                string connString = "Data Source=" + _dbPath + ";Version=3;";
+                using (SQLiteConnection c = new SQLiteConnection(connString))
                 {
                     c.Open();
                     // The number is 8 date digits then the sequence, so SUBSTR from 9 takes the
