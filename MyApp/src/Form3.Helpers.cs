@@ -305,9 +305,9 @@ namespace MyApp
 
         private string GetConnString(string dbPath)
         {
-            // busy_timeout=3000 makes a locked database wait up to 3000 ms before an operation
+            // BusyTimeout=3000 makes a locked database wait up to 3000 ms before an operation
             // fails.
-            return "Data Source=" + dbPath + ";Version=3;busy_timeout=3000;";
+            return "Data Source=" + dbPath + ";Version=3;BusyTimeout=3000;";
         }
 
         private string GetQuoteDbPath(string projectId)

@@ -61,9 +61,9 @@ namespace MyApp
                 return;
             }
 
-            // busy_timeout makes SQLite wait up to 3000 ms for a lock held by another connection
+            // BusyTimeout makes SQLite wait up to 3000 ms for a lock held by another connection
             // before the query fails.
-            string cs = $"Data Source={dbPath};Version=3;busy_timeout=3000;";
+            string cs = $"Data Source={dbPath};Version=3;BusyTimeout=3000;";
             var dt = new System.Data.DataTable();
             {
                 using (var cn = new SQLiteConnection(cs))
