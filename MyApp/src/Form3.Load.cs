@@ -61,9 +61,9 @@ namespace MyApp
                 return;
             }
 
-            // busy_timeout makes SQLite wait up to 3000 ms for a lock held by another connection
+            // BusyTimeout makes SQLite wait up to 3000 ms for a lock held by another connection
             // before the query fails.
-            string cs = $"Data Source={dbPath};Version=3;busy_timeout=3000;";
+            string cs = $"Data Source={dbPath};Version=3;BusyTimeout=3000;";
             var dt = new System.Data.DataTable();
             {
                 using (var cn = new SQLiteConnection(cs))
@@ -84,9 +84,9 @@ namespace MyApp
         #endregion
 
         // CADPA 参数框
-        private void 单台报出捕捉(object s, EventArgs e) => SendCadPaCommand("CADPATU");
-        private void 总箱号捕捉(object s, EventArgs e) => SendCadPaCommand("CADPAXH");
-        private void 柜体捕捉(object s, EventArgs e) => SendCadPaCommand("CADPAYJ");
+        private void 图号捕捉(object s, EventArgs e) => SendCadPaCommand("CADPATU");
+        private void 箱号捕捉(object s, EventArgs e) => SendCadPaCommand("CADPAXH");
+        private void 元件捕捉(object s, EventArgs e) => SendCadPaCommand("CADPAYJ");
         private void DeepSeek配置(object s, EventArgs e) => ShowDeepSeekSettings();
 
         // ---------------- DataError: 屏蔽无效初始值弹窗 ----------------
@@ -157,7 +157,7 @@ namespace MyApp
         }
 
         #region 窗口加载
-        /// <summary>窗口加载初始化(原 Form3_Load 委托目标)。</summary>
+        /// <summary>窗口加载初始化。</summary>
         private void Form3_Load_Impl(object s, EventArgs e)
         {
             try
