@@ -62,14 +62,14 @@ namespace MyApp
                     conn.Open();
 
                     string seq;
-                    using (SQLiteCommand countCmd = new SQLiteCommand($"SELECT COALESCE(MAX(CAST(序号 AS INTEGER)), 0) FROM \"{yuanjianTable}\";", conn))
+                    using (SQLiteCommand maxCmd = new SQLiteCommand($"SELECT COALESCE(MAX(CAST(序号 AS INTEGER)), 0) FROM \"{yuanjianTable}\";", conn))
                     {
-                        int cnt = 0;
-                        object o = countCmd.ExecuteScalar();
-                        if (o != null && o != DBNull.Value) cnt = Convert.ToInt32(o);
+                        int maxSeq = 0;
+                        object o = maxCmd.ExecuteScalar();
+                        if (o != null && o != DBNull.Value) maxSeq = Convert.ToInt32(o);
                         // The sequence number is the highest numeric 序号 plus one, so a gap left by
                         // a deletion gives no duplicate. For example, rows 1, 2 and 4 give "5".
-                        seq = (cnt + 1).ToString();
+                        seq = (maxSeq + 1).ToString();
                     }
 
                     string insertSql =
@@ -112,12 +112,12 @@ namespace MyApp
                     conn.Open();
 
                     string seq;
-                    using (SQLiteCommand countCmd = new SQLiteCommand($"SELECT COALESCE(MAX(CAST(序号 AS INTEGER)), 0) FROM \"{yuanjianTable}\";", conn))
+                    using (SQLiteCommand maxCmd = new SQLiteCommand($"SELECT COALESCE(MAX(CAST(序号 AS INTEGER)), 0) FROM \"{yuanjianTable}\";", conn))
                     {
-                        int cnt = 0;
-                        object o = countCmd.ExecuteScalar();
-                        if (o != null && o != DBNull.Value) cnt = Convert.ToInt32(o);
-                        seq = (cnt + 1).ToString();
+                        int maxSeq = 0;
+                        object o = maxCmd.ExecuteScalar();
+                        if (o != null && o != DBNull.Value) maxSeq = Convert.ToInt32(o);
+                        seq = (maxSeq + 1).ToString();
                     }
 
                     string insertSql =
@@ -205,8 +205,8 @@ namespace MyApp
                 EnsureColumns(conn, $"\"{xianghaoTable}\"", new[] { "箱名", "框Handle", "文本Handle" });
             }
 
-            // The sequence number is read before the insert, so the new row gets the count from
-            // before it was added.
+            // The sequence number is read before the insert, so the new row gets the row count
+            // from before it was added, plus one.
             string seq = GetXianghaoCount(projectId, tuhao);
 
             string insertSql =
