@@ -532,7 +532,9 @@ namespace MyApp
 
                         // ① 和旧数据规格化匹配(文本Handle 排序拼接)
                         var mergedOldFrames = new List<string>();
-                        bool mergedRowFound = false;
+                        // A stored row counts even when its 框Handle is empty, so re-picking it
+                        // still toggles it off.
+                        bool mergedMatch = false;
                         // The first check matches an earlier merged row by both the joined spec
                         // and the sorted handle string. Its frame handles are collected so the old
                         // marker frames can be erased.
@@ -543,7 +545,7 @@ namespace MyApp
                             using (var rdr = cmd.ExecuteReader())
                             while (rdr.Read())
                             {
-                                mergedRowFound = true;
+                                mergedMatch = true;
                                 var fh = rdr["框Handle"];
                                 if (fh != null && fh != DBNull.Value)
                                 {
@@ -566,9 +568,6 @@ namespace MyApp
                             if (fhList.Count > 0) if (!perTextMatchedTexts.Contains(v.Text)) perTextMatchedTexts.Add(v.Text);
                         }
 
-                        // A stored row counts even when its 框Handle is empty, so re-picking it
-                        // still toggles it off.
-                        bool mergedMatch = mergedRowFound;
                         bool perTextMatch = perTextMatchedTexts.Count > 0;
 
                         // Picking texts that are already stored toggles them off. The matched rows
